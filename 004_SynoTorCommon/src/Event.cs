@@ -1,0 +1,28 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace SynoTor.Common {
+	/// <summary>
+	/// Scheduled piece of work over a time span, advanced through Enumerator.
+	/// </summary>
+	public sealed class Event : IComparable<Event> {
+		public readonly float Start;
+		public readonly float End;
+		public readonly IEnumerator Enumerator;
+		public readonly bool IsAssignment;
+		public List<Event> Dependents;
+
+		/// <summary>
+		/// Orders by start time; at equal starts, assignment events come before other events.
+		/// </summary>
+		public int CompareTo(Event e) {
+			if (Start == e.Start) {
+				if (IsAssignment) return e.IsAssignment ? 0 : -1;
+				else return e.IsAssignment ? 1 : 0;
+			} else {
+				return Start.CompareTo(e.Start);
+			}
+		}
+	}
+}
