@@ -13,6 +13,21 @@ namespace SynoTor.Common {
 		public readonly bool IsAssignment;
 		public List<Event> Dependents;
 
+		public Event(float start, float end, bool isAssignment, IEnumerator enumerator) {
+			this.Start = start;
+			this.End = end;
+			this.IsAssignment = isAssignment;
+			this.Enumerator = enumerator;
+		}
+
+		/// <summary>
+		/// The dependent event joins the queue when this one ends.
+		/// </summary>
+		public void RegisterDependentEvent(Event e) {
+			if (Dependents == null) Dependents = new List<Event>();
+			Dependents.Add(e);
+		}
+
 		/// <summary>
 		/// Orders by start time; at equal starts, assignment events come before other events.
 		/// </summary>

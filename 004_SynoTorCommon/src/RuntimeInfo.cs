@@ -27,6 +27,7 @@ namespace SynoTor.Common {
 		}
 
 		public float CurrentTick {
+			get { return this._currentTick; }
 			// Each assignment shifts the previous current tick into LastTick before storing the
 			// new one.
 			set {
@@ -35,8 +36,8 @@ namespace SynoTor.Common {
 			}
 		}
 
-		private float LastTick {
-			set;
+		public float LastTick {
+			private set;
 			get;
 		}
 	}

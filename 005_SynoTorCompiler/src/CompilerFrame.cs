@@ -17,14 +17,14 @@ namespace SynoTor.Compiler
         public CompilerFrame(VariableInfo[] variables, QuantifierFrame outerFrame, bool hasKnownTimepoints, ILGenerator generator)
             : base(variables, outerFrame, hasKnownTimepoints)
         {
-            // Both arrays are indexed like variables; only Delegable variables get a local here,
+            // Both arrays are indexed like variables; only MSILType variables get a local here,
             // so other slots stay null.
             LocalVariables = new LocalBuilder[variables.Length];
             // Starts all null; entries are filled later through SetTimepointOwner.
             TimepointOwners = new LocalBuilder[variables.Length];
             for (var i = 0; i < LocalVariables.Length; i++)
             {
-                if (variables[i].Kind == VariableTypeKind.Delegable)
+                if (variables[i].Kind == VariableTypeKind.MSILType)
                 {
                     LocalVariables[i] = generator.DeclareLocal(variables[i].RepresentedType);
                 }

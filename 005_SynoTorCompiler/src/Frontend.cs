@@ -10,8 +10,6 @@ namespace SynoTor.Compiler
     using SynoTor.Common.Data;
     using SynoTor.Compiler.Generators;
 
-    public delegate void FormulaScheduleDelegate();
-    
     /// <summary>
     /// Builds one dynamic type derived from baseType and adds one boolean check method per problem
     /// to it. A single instance is not reentrant while AddMethod runs, because deferred actions are
@@ -84,8 +82,9 @@ namespace SynoTor.Compiler
             // Deferred checks run after every formula, in ascending slot order and in scheduling
             // order within a slot. Callbacks may emit IL that schedules more work in a later slot,
             // and the resize in ScheduleInSlot supports that. Skipped slots are null.
-            foreach (var list in _scheduledActions)
+            for (var slot = 0; slot < _scheduledActions.Length; slot++)
             {
+                var list = _scheduledActions[slot];
                 if (list == null) continue;
                 foreach (var callback in list)
                 {

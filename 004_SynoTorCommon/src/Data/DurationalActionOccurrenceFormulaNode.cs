@@ -9,6 +9,12 @@ namespace SynoTor.Common.Data {
 		public readonly ITermNode EndTime;
 		public readonly ITermNode Action;
 
+		public DurationalActionOccurrenceFormulaNode(ITermNode startTime, ITermNode endTime, ITermNode action) {
+			this.StartTime = startTime;
+			this.EndTime = endTime;
+			this.Action = action;
+		}
+
 		#region IFormulaNode Members
 
 		public FormulaNodeType NodeType {

@@ -29,7 +29,7 @@ namespace SynoTor.Compiler.Generators
                     GenerateAtomicActionOccurrence ((AtomicActionOccurrenceFormulaNode) formula, info, frame);
                     break;
 
-                case FormulaNodeType.DurationalActionOccurrenceFormula:
+                case FormulaNodeType.DurationalActionOccurrence:
                     GenerateDurationalActionOccurrence ((DurationalActionOccurrenceFormulaNode) formula, info, frame);
                     break;
 
@@ -49,7 +49,7 @@ namespace SynoTor.Compiler.Generators
                     GenerateConstraint ((ConstraintFormulaNode) formula, info, frame);
                     break;
 
-                case FormulaNodeType.False:
+                case FormulaNodeType.Contradiction:
                     info.Generator.Emit (OpCodes.Ldc_I4_0);
                     break;
 
@@ -57,7 +57,7 @@ namespace SynoTor.Compiler.Generators
                     GenerateQuantifier ((QuantifierFormulaNode) formula, info, frame, slot);
                     break;
 
-                case FormulaNodeType.True:
+                case FormulaNodeType.Tautology:
                     info.Generator.Emit (OpCodes.Ldc_I4_1);
                     break;
 
@@ -451,7 +451,7 @@ namespace SynoTor.Compiler.Generators
             // And and Or short-circuit. The right side is never evaluated when the left decides
             // the result.
             switch (formula.Connective) {
-                case BinaryConnectiveKind.And:
+                case BinaryConnectiveKind.Conjunction:
                     // lhs && rhs
                     Generate (formula.Left, info, frame, slot);
                     // A false left side jumps to push 0 without evaluating the right side.
@@ -464,7 +464,7 @@ namespace SynoTor.Compiler.Generators
                     info.Generator.MarkLabel (end);
                     break;
 
-                case BinaryConnectiveKind.Or:
+                case BinaryConnectiveKind.Disjunction:
                     // lhs || rhs
                     Generate (formula.Left, info, frame, slot);
                     // A true left side jumps to push 1 without evaluating the right side.
@@ -480,7 +480,7 @@ namespace SynoTor.Compiler.Generators
                 // The left side is evaluated now and its result is saved. The serial formula
                 // itself yields true at once. The right side is generated later into the next
                 // slot, where it runs only if the left was true and otherwise counts as true.
-                case BinaryConnectiveKind.Serial:
+                case BinaryConnectiveKind.Implication:
                     {
                         // lhs; rhs
 
@@ -511,7 +511,7 @@ namespace SynoTor.Compiler.Generators
                     }
                     break; 
 
-                case BinaryConnectiveKind.Iff:
+                case BinaryConnectiveKind.Equivalence:
                     // lhs <=> rhs is equivalent to (lhs && rhs) || (!lhs && !rhs), but we can 
                     // speed things up by first generating and evalling the binary term
 
@@ -530,10 +530,10 @@ namespace SynoTor.Compiler.Generators
         private static void GenerateConstraint (ConstraintFormulaNode formula, CompilerInfo info, CompilerFrame frame)
         {
             // if we're constraining a now-var to a non-now term, we can codegen it through a cheap equality comparison
-            if (TE.IsTimepointNow(formula.Left, frame) && !TE.IsTimepointNow(formula.Right, frame) && formula.Constraint == ConstraintKind.Equal) {
+            if (TE.IsTimepointNow(formula.Left, frame) && !TE.IsTimepointNow(formula.Right, frame) && formula.Constraint == ConstraintKind.Equality) {
                 TermGenerator.Generate (formula.Right, info, frame, false, false);
                 TermGenerator.GenerateTimepointEquality (info);
-            } else if (TE.IsTimepointNow(formula.Right, frame) && !TE.IsTimepointNow(formula.Left, frame) && formula.Constraint == ConstraintKind.Equal) {
+            } else if (TE.IsTimepointNow(formula.Right, frame) && !TE.IsTimepointNow(formula.Left, frame) && formula.Constraint == ConstraintKind.Equality) {
                 TermGenerator.Generate (formula.Left, info, frame, false, false);
                 TermGenerator.GenerateTimepointEquality (info);
             } else if (GenerateLocalAssignment (formula.Left, formula.Right, info, frame)) {
@@ -556,7 +556,7 @@ namespace SynoTor.Compiler.Generators
                 // if it is a local variable and it hasn't been bound, we can bind it here.
 
                 VariableTermNode var = (VariableTermNode) variable;
-                if (frame.LookupInfo (var).Kind == VariableTypeKind.Local && !frame.LookupIsBound (var)) {
+                if (frame.LookupInfo (var).Kind == VariableTypeKind.MSILType && !frame.LookupIsBound (var)) {
                     Type type = TE.TypeOfTerm (variable, frame);
                     Type exprType = TE.TypeOfTerm (value, frame);
                     // The variable is marked bound at compile time. A later constraint on the same
@@ -579,7 +579,7 @@ namespace SynoTor.Compiler.Generators
         private static void GenerateUnaryConnective (UnaryConnectiveFormulaNode formula, CompilerInfo info, CompilerFrame frame, int slot)
         {
             switch (formula.Connective) {
-                case UnaryConnectiveKind.Not:
+                case UnaryConnectiveKind.Negation:
                     // !lhs
                     Generate (formula.Formula, info, frame, slot);
                     // Comparing with 0 inverts a 0/1 bool: 0 becomes 1 and 1 becomes 0.
@@ -594,13 +594,13 @@ namespace SynoTor.Compiler.Generators
 
         private static void GenerateQuantifier (QuantifierFormulaNode formula, CompilerInfo info, CompilerFrame frame, int slot)
         {
-            // With no variables the result is a constant: true for Exists and false otherwise.
+            // With no variables the result is a constant: true for Universal and false otherwise.
             if (formula.Variables.Length == 0) {
-                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Exists) ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
+                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
             } else {
                 // The new frame holds the quantified variables and their locals. Timepoint
                 // variables in it are resolved through owners rather than loops.
-                CompilerFrame newFrame = new CompilerFrame (formula.Variables, frame, formula.Quantifier == QuantifierKind.Exists, info.Generator);
+                CompilerFrame newFrame = new CompilerFrame (formula.Variables, frame, formula.Quantifier == QuantifierKind.Universal, info.Generator);
 
                 Label end = info.Generator.DefineLabel ();
                 // Nested loops jump to end as soon as the body decides early. Falling out of every
@@ -608,11 +608,11 @@ namespace SynoTor.Compiler.Generators
                 GenerateQuantifierFrom (formula, info, newFrame, 0, end, slot);
 
                 Label falseFinal = info.Generator.DefineLabel ();
-                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Exists) ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
+                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
                 info.Generator.Emit (OpCodes.Br, falseFinal);
 
                 info.Generator.MarkLabel (end);
-                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Exists) ? OpCodes.Ldc_I4_0 : OpCodes.Ldc_I4_1);
+                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Ldc_I4_0 : OpCodes.Ldc_I4_1);
 
                 info.Generator.MarkLabel (falseFinal);
             }
@@ -620,13 +620,13 @@ namespace SynoTor.Compiler.Generators
 
         /// <summary>
         /// Emits one enumeration loop per set-bound variable, starting at index start, with the
-        /// body innermost. Exists leaves on a false body and other quantifiers leave on a true one.
+        /// body innermost. Universal leaves on a false body and other quantifiers leave on a true one.
         /// </summary>
         private static void GenerateQuantifierFrom (QuantifierFormulaNode formula, CompilerInfo info, CompilerFrame frame, int start, Label abortLabel, int slot)
         {
             if (start == formula.Variables.Length) {
                 Generate (formula.Formula, info, frame, slot);
-                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Exists) ? OpCodes.Brfalse : OpCodes.Brtrue, abortLabel);
+                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Brfalse : OpCodes.Brtrue, abortLabel);
             } else {
                 VariableInfo info2 = frame.Variables [start];
                 // Timepoint variables and variables with no set are not iterated. The recursion

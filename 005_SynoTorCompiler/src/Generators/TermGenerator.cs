@@ -22,91 +22,91 @@ namespace SynoTor.Compiler.Generators
 		{
 			switch(term.NodeType)
 			{
-				case TermNodeType.VariableTermNode:
+				case TermNodeType.Variable:
 				{
 					GenerateVariable((VariableTermNode)term, info, frame, isLvalue, isByRef);
 					break;
 				}
 				
-				case TermNodeType.ConstantTermNode:
+				case TermNodeType.Constant:
 				{
 					GenerateConstant((ConstantTermNode)term, info);
 					break;
 				}
 				
-				case TermNodeType.FunctionApplicationTermNode:
+				case TermNodeType.FunctionApplication:
 				{
 					GenerateFunctionApplication((FunctionApplicationTermNode)term, info, frame, isLvalue);
 					break;
 				}
 				
-				case TermNodeType.IntegerConstantTermNode:
+				case TermNodeType.IntegerConstant:
 				{
 					GenerateIntegerConstant((IntegerConstantTermNode)term, info);
 					break;
 				}
 				
-				case TermNodeType.FloatConstantTermNode:
+				case TermNodeType.FloatConstant:
 				{
 					GenerateFloatConstant((FloatConstantTermNode)term, info);
 					break;
 				}
 				
-				case TermNodeType.StringConstantTermNode:
+				case TermNodeType.StringConstant:
 				{
 					GenerateStringConstant((StringConstantTermNode)term, info);
 					break;
 				}
 				
-				case TermNodeType.BooleanConstantTermNode:
+				case TermNodeType.BooleanConstant:
 				{
 					info.Generator.Emit(((BooleanConstantTermNode)term).Value ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
 					break;
 				}
 				
-				case TermNodeType.NullConstantTermNode:
+				case TermNodeType.NullConstant:
 				{
 					info.Generator.Emit(OpCodes.Ldnull);
 					break;
 				}
 				
-				case TermNodeType.UnaryOperationTermNode:
+				case TermNodeType.UnaryOperation:
 				{
 					GenerateUnaryOperation((UnaryOperationTermNode)term, info, frame);
 					break;
 				}
 				
-				case TermNodeType.BinaryOperationTermNode:
+				case TermNodeType.BinaryOperation:
 				{
 					GenerateBinaryOperation((BinaryOperationTermNode)term, info, frame);
 					break;
 				}
 				
-				case TermNodeType.ArrayAccessTermNode:
+				case TermNodeType.ArrayAccess:
 				{
 					GenerateArrayAccess((ArrayAccessTermNode)term, info, frame, isLvalue);
 					break;
 				}
 				
-				case TermNodeType.CastTermNode:
+				case TermNodeType.Cast:
 				{
 					GenerateCast((CastTermNode)term, info, frame, isLvalue, isByRef);
 					break;
 				}
 				
-				case TermNodeType.TypeTermNode:
+				case TermNodeType.Type:
 				{
 					GenerateType((TypeTermNode)term, info);
 					break;
 				}
 				
-				case TermNodeType.DefaultStructConstructorTermNode:
+				case TermNodeType.DefaultStructConstructor:
 				{
 					GenerateDefaultStructConstructor((DefaultStructConstructorTermNode)term, info);
 					break;
 				}
 				
-				case TermNodeType.ConstraintTermNode:
+				case TermNodeType.Constraint:
 				{
 					GenerateConstraint((ConstraintTermNode)term, info, frame);
 					break;
@@ -134,7 +134,7 @@ namespace SynoTor.Compiler.Generators
 					break;
 				}
 				
-				case VariableTypeKind.Local:
+				case VariableTypeKind.MSILType:
 				{
 					// An address is needed both for by-ref arguments and for lvalues such as a
 					// struct receiver whose member is written or called.
@@ -300,7 +300,7 @@ namespace SynoTor.Compiler.Generators
 			
 			switch(term.Operation)
 			{
-				case UnaryOperationKind.Negation:
+				case UnaryOperationKind.NumericNegation:
 				{
 					// Only int and float negate natively; other types need an
 					// op_UnaryNegation-style overload or compilation fails.
@@ -323,7 +323,7 @@ namespace SynoTor.Compiler.Generators
 					break;
 				}
 				
-				case UnaryOperationKind.Not:
+				case UnaryOperationKind.BooleanNegation:
 				{
 					if(argType != typeof(bool))
 					{
@@ -387,31 +387,31 @@ namespace SynoTor.Compiler.Generators
 			
 			switch(term.Operation)
 			{
-				case BinaryOperationKind.Add:
+				case BinaryOperationKind.Addition:
 				{
 					info.Generator.Emit(OpCodes.Add);
 					break;
 				}
 				
-				case BinaryOperationKind.Subtract:
+				case BinaryOperationKind.Subtraction:
 				{
 					info.Generator.Emit(OpCodes.Sub);
 					break;
 				}
 				
-				case BinaryOperationKind.Multiply:
+				case BinaryOperationKind.Multiplication:
 				{
 					info.Generator.Emit(OpCodes.Mul);
 					break;
 				}
 				
-				case BinaryOperationKind.Divide:
+				case BinaryOperationKind.Division:
 				{
 					info.Generator.Emit(OpCodes.Div);
 					break;
 				}
 				
-				case BinaryOperationKind.Modulus:
+				case BinaryOperationKind.Modulo:
 				{
 					// Rem with int operands throws on a zero divisor; with float operands it
 					// yields NaN.
@@ -487,12 +487,12 @@ namespace SynoTor.Compiler.Generators
 			// would result in an error when calculating the value. So as a workaround, we detect
 			// terms of the form X@now = Y and generate the term as Y > last and Y <= current
 			
-			if(DataInfo.IsTimepointNow(term.Left, frame) && !DataInfo.IsTimepointNow(term.Right, frame) && term.Constraint == ConstraintKind.Equals)
+			if(DataInfo.IsTimepointNow(term.Left, frame) && !DataInfo.IsTimepointNow(term.Right, frame) && term.Constraint == ConstraintKind.Equality)
 			{
 				Generate(term.Right, info, frame, false, false);
 				TermGenerator.GenerateTimepointEquality(info);
 			}
-			else if(DataInfo.IsTimepointNow(term.Right, frame) && !DataInfo.IsTimepointNow(term.Left, frame) && term.Constraint == ConstraintKind.Equals)
+			else if(DataInfo.IsTimepointNow(term.Right, frame) && !DataInfo.IsTimepointNow(term.Left, frame) && term.Constraint == ConstraintKind.Equality)
 			{
 				Generate(term.Left, info, frame, false, false);
 				TermGenerator.GenerateTimepointEquality(info);
@@ -519,11 +519,11 @@ namespace SynoTor.Compiler.Generators
 				rightType = leftType;
 			}
 			
-			if(constraint == ConstraintKind.Equals || constraint == ConstraintKind.NotEquals)
+			if(constraint == ConstraintKind.Equality || constraint == ConstraintKind.Inequality)
 			{
 				// If either side is a reference type, both sides are boxed and compared with
 				// object.Equals; only two value types use a raw Ceq.
-				var compareReferences = (constraint != ConstraintKind.CustomEquals && (!leftType.IsValueType || !rightType.IsValueType));
+				var compareReferences = (constraint != ConstraintKind.IdentityEquality && (!leftType.IsValueType || !rightType.IsValueType));
 				
 				Generate(left, info, frame, false, false);
 				
@@ -531,12 +531,21 @@ namespace SynoTor.Compiler.Generators
 				{
 					info.Generator.Emit(OpCodes.Box, leftType);
 				}
+				else if(!compareReferences)
+				{
+					// Two numbers of different kinds, e.g. int and float, are compared as the wider.
+					GenerateNumericPromotion(leftType, rightType, info);
+				}
 				
 				Generate(right, info, frame, false, false);
 				
 				if(compareReferences && rightType.IsValueType)
 				{
 					info.Generator.Emit(OpCodes.Box, rightType);
+				}
+				else if(!compareReferences)
+				{
+					GenerateNumericPromotion(rightType, leftType, info);
 				}
 				
 				if(compareReferences)
@@ -550,16 +559,16 @@ namespace SynoTor.Compiler.Generators
 					info.Generator.Emit(OpCodes.Ceq);
 				}
 				
-				if(constraint == ConstraintKind.NotEquals)
+				if(constraint == ConstraintKind.Inequality)
 				{
 					// NotEquals negates the equality result by comparing it with 0.
 					info.Generator.Emit(OpCodes.Ldc_I4_0);
 					info.Generator.Emit(OpCodes.Ceq);
 				}
 			}
-			else if(constraint == ConstraintKind.CustomEquals)
+			else if(constraint == ConstraintKind.IdentityEquality)
 			{
-				var opMethod = DataInfo.GetOverloadedOperatorMethod(ConstraintKind.CustomEquals, leftType, rightType);
+				var opMethod = DataInfo.GetOverloadedOperatorMethod(ConstraintKind.IdentityEquality, leftType, rightType);
 				
 				if(opMethod != null)
 				{
@@ -607,7 +616,7 @@ namespace SynoTor.Compiler.Generators
 					
 					// a >= b is emitted as !(a < b), and a <= b as !(a > b); with float NaN
 					// operands these return true, unlike the direct comparisons.
-					case ConstraintKind.GreaterThanEquals:
+					case ConstraintKind.GreaterThanEqual:
 					{
 						info.Generator.Emit(OpCodes.Clt);
 						info.Generator.Emit(OpCodes.Ldc_I4_0);
@@ -615,7 +624,7 @@ namespace SynoTor.Compiler.Generators
 						break;
 					}
 					
-					case ConstraintKind.LessThanEquals:
+					case ConstraintKind.LessThanEqual:
 					{
 						info.Generator.Emit(OpCodes.Cgt);
 						info.Generator.Emit(OpCodes.Ldc_I4_0);
