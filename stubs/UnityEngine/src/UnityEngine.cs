@@ -10,7 +10,8 @@ namespace UnityEngine
 {
     public class Object
     {
-        // Every object made stays findable, as if it were loaded in the scene or the resources.
+        // Every object made stays findable, as if it were loaded in the scene or the resources; of
+        // two with one name, the newer is the asset.
         private static readonly List<Object> Loaded = new List<Object>();
 
         public Object()
@@ -27,7 +28,7 @@ namespace UnityEngine
 
         internal static Object FindNamed(string name, Type type)
         {
-            return Loaded.FirstOrDefault(o => o.name == name && type.IsInstanceOfType(o));
+            return Loaded.LastOrDefault(o => o.name == name && type.IsInstanceOfType(o));
         }
 
         public override string ToString()
