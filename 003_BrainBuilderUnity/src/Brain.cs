@@ -5,8 +5,6 @@ using System.Linq;
 using BrainBuilder.Common;
 using BrainBuilder.Common.Data;
 using BrainBuilder.Common.Storage;
-using BrainBuilder.Common.Storage.Json;
-using BrainBuilder.Common.Util;
 using BrainBuilder.Unity.Interfaces;
 using BrainBuilder.Unity.Macros;
 using BrainBuilder.Unity.Model;
@@ -17,6 +15,7 @@ using SynoTor.Common.Data;
 using SynoTor.Compiler;
 using UnityEngine;
 using Particle = BrainBuilder.Common.Data.Particle;
+using Rect = UnityEngine.Rect;
 
 namespace BrainBuilder.Unity
 {
@@ -90,6 +89,13 @@ namespace BrainBuilder.Unity
 
     public void FlushCachedData()
     {
+      // The compilations made from any of these BrainDatas are stale, this Brain's own among them.
+      if (_compilationCache != null)
+        _compilationCache.RemoveAll(c => c.BrainDatas.Overlaps(BrainDatas));
+
+      if (_brain == null) return;
+      _brain = null;
+      Compile();
     }
 
     public void Awake()
@@ -818,6 +824,19 @@ namespace BrainBuilder.Unity
       }
 
       compiler.AddInterfaceImplementation(typeof(ICompiledBrain));
+    }
+
+    /// <summary>
+    /// A problem over the same constants whose one rule copies the source texture (constant 1) into the
+    /// destination (constant 2) now.
+    /// </summary>
+    private Problem CreateOnRenderImageStub(Problem program, Constant[] constants)
+    {
+      var blit = typeof(Graphics).GetMethod("Blit", new[] { typeof(Texture), typeof(RenderTexture) });
+      var copy = new AtomicActionOccurrenceFormulaNode(new VariableTermNode(0, 0),
+        new FunctionApplicationTermNode(blit, new ITermNode[] { new ConstantTermNode(constants[1]), new ConstantTermNode(constants[2]) }));
+      var now = new VariableInfo(VariableTypeKind.Timepoint, null, null);
+      return new Problem(constants, program.Sets, new QuantifierFormulaNode(QuantifierKind.Universal, copy, new[] { now }));
     }
 
     public void RemoveUnusedBrainDataItems()

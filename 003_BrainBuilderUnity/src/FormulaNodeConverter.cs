@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BrainBuilder.Unity.Host;
 using SynoTor.Common;
 using SynoTor.Common.Data;
 using BrainBuilder.Common;
@@ -155,21 +154,21 @@ namespace BrainBuilder.Unity
 
 		private static readonly Dictionary<PredicateKind, ConstraintKind> constraintKinds = new Dictionary<PredicateKind, ConstraintKind>
 		{
-			{ PredicateKind.Equals, ConstraintKind.EQUALS },
-			{ PredicateKind.AtLeast, ConstraintKind.GREATER_THAN },
-			{ PredicateKind.MemberOf, ConstraintKind.IN },
-			{ PredicateKind.NotMemberOf, ConstraintKind.NOT_IN },
-			{ PredicateKind.Is, ConstraintKind.IS },
-			{ PredicateKind.IsNot, ConstraintKind.IS_NOT }
+			{ PredicateKind.Equality, ConstraintKind.Equality },
+			{ PredicateKind.Inequality, ConstraintKind.Inequality },
+			{ PredicateKind.GreaterThan, ConstraintKind.GreaterThan },
+			{ PredicateKind.LessThan, ConstraintKind.LessThan },
+			{ PredicateKind.GreaterThanEqualTo, ConstraintKind.GreaterThanEqual },
+			{ PredicateKind.LessThanEqualTo, ConstraintKind.LessThanEqual }
 		};
 
 		private static readonly Dictionary<BinaryOperationKind, SynoTor.Common.Data.BinaryOperationKind> binaryOperations = new Dictionary<BinaryOperationKind, SynoTor.Common.Data.BinaryOperationKind>
 		{
-			{ BinaryOperationKind.Addition, SynoTor.Common.Data.BinaryOperationKind.ADDITION },
-			{ BinaryOperationKind.Subtraction, SynoTor.Common.Data.BinaryOperationKind.SUBTRACTION },
-			{ BinaryOperationKind.Multiplication, SynoTor.Common.Data.BinaryOperationKind.MULTIPLICATION },
-			{ BinaryOperationKind.Division, SynoTor.Common.Data.BinaryOperationKind.DIVISION },
-			{ BinaryOperationKind.Modulus, SynoTor.Common.Data.BinaryOperationKind.MODULUS },
+			{ BinaryOperationKind.Addition, SynoTor.Common.Data.BinaryOperationKind.Addition },
+			{ BinaryOperationKind.Subtraction, SynoTor.Common.Data.BinaryOperationKind.Subtraction },
+			{ BinaryOperationKind.Multiplication, SynoTor.Common.Data.BinaryOperationKind.Multiplication },
+			{ BinaryOperationKind.Division, SynoTor.Common.Data.BinaryOperationKind.Division },
+			{ BinaryOperationKind.Modulo, SynoTor.Common.Data.BinaryOperationKind.Modulo },
 		};
 
 		private static FormulaNodeConverter CreateConverter(Brain brain, Constant[] args)
@@ -379,7 +378,7 @@ namespace BrainBuilder.Unity
 			IFormulaNode c = this.ConvertImplication(impl, start + 1);
 			// A premise that converts to null drops out, so the result is the rest of the chain;
 			// if the head converts to null, the chain ends at the last premise.
-			return (a == null) ? c : (c == null) ? a : new BinaryConnectiveFormulaNode(BinaryConnectiveKind.IMPLICATION, a, c);
+			return (a == null) ? c : (c == null) ? a : new BinaryConnectiveFormulaNode(BinaryConnectiveKind.Implication, a, c);
 		}
 		private IFormulaNode ConvertImmediateImplication(Implication impl, int start)
 		{
@@ -391,7 +390,7 @@ namespace BrainBuilder.Unity
 			// Otherwise, disjoin the first with the next one as an implication
 			IFormulaNode a = ConvertConjunction(impl.Conjunctions.ElementAt(start), 0);
 			IFormulaNode c = ConvertImmediateImplication(impl, start + 1);
-			return (a == null) ? c : (c == null) ? a : new BinaryConnectiveFormulaNode(BinaryConnectiveKind.ALTERNATION, new UnaryConnectiveFormulaNode(UnaryConnectiveKind.NEGATION, a), c);
+			return (a == null) ? c : (c == null) ? a : new BinaryConnectiveFormulaNode(BinaryConnectiveKind.Disjunction, new UnaryConnectiveFormulaNode(UnaryConnectiveKind.Negation, a), c);
 		}
 
 		/// <summary>
@@ -411,7 +410,7 @@ namespace BrainBuilder.Unity
 			IFormulaNode tail = this.ConvertConjunction(c, start + 1);
 			// Particles that convert to null are skipped; if every particle converts to null, the
 			// whole conjunction is null.
-			return (head == null) ? tail : (tail == null) ? head : new BinaryConnectiveFormulaNode(BinaryConnectiveKind.CONJUNCTION, head, tail);
+			return (head == null) ? tail : (tail == null) ? head : new BinaryConnectiveFormulaNode(BinaryConnectiveKind.Conjunction, head, tail);
 		}
 
 		/// <summary>
@@ -440,7 +439,7 @@ namespace BrainBuilder.Unity
 					ITermNode value = ConvertTermParticle(ap.Value);
 
 					ITermNode array, index;
-					if (target.NodeType == TermNodeType.ARRAY_ACCESS)
+					if (target.NodeType == TermNodeType.ArrayAccess)
 					{
 						array = ((ArrayAccessTermNode)target).Array;
 						index = ((ArrayAccessTermNode)target).Index;
@@ -449,7 +448,7 @@ namespace BrainBuilder.Unity
 						// assignments are tied to it.
 						return new ArrayAssignmentFormulaNode(new VariableTermNode(0, 0), array, index, value);
 					}
-					else if (target.NodeType == TermNodeType.CAST)
+					else if (target.NodeType == TermNodeType.Cast)
 					{
 						// A cast target is assumed to wrap an array access; any other operand
 						// throws an invalid cast exception here.
@@ -460,7 +459,7 @@ namespace BrainBuilder.Unity
 					}
 
 					// otherwise, we're assigning to a property, field, or container aggregation
-					if (target.NodeType != TermNodeType.FUNCTION)
+					if (target.NodeType != TermNodeType.FunctionApplication)
 					{
 						throw new ArgumentException("Assignment to something that's not a property, field or array index");
 					}
@@ -469,7 +468,7 @@ namespace BrainBuilder.Unity
 					return new AssignmentFormulaNode(new VariableTermNode(0, 0), fntn.Member, fntn.Args, value);
 
 				case ParticleKind.Negation:
-					return new UnaryConnectiveFormulaNode(UnaryConnectiveKind.NEGATION, ConvertParticle(p.AsNegation.Operand));
+					return new UnaryConnectiveFormulaNode(UnaryConnectiveKind.Negation, ConvertParticle(p.AsNegation.Operand));
 
 				case ParticleKind.NativeFunction:
 					FunctionApplicationTermNode op = (FunctionApplicationTermNode)this.ConvertTermParticle(p);
@@ -483,7 +482,7 @@ namespace BrainBuilder.Unity
 					// members with any other return type give no formula.
 					if (ReturnType(op.Member) == typeof(bool))
 					{
-						return new ConstraintFormulaNode(ConstraintKind.EQUALS, op, new BooleanConstantTermNode(true));
+						return new ConstraintFormulaNode(ConstraintKind.Equality, op, new BooleanConstantTermNode(true));
 					}
 					else if (ReturnType(op.Member) == typeof(void))
 					{
@@ -521,7 +520,7 @@ namespace BrainBuilder.Unity
 						{
 							return null; // cannot test bool of predicate
 						}
-						return new ConstraintFormulaNode(ConstraintKind.EQUALS, this.ConvertTermParticle(p), new BooleanConstantTermNode(true));
+						return new ConstraintFormulaNode(ConstraintKind.Equality, this.ConvertTermParticle(p), new BooleanConstantTermNode(true));
 					}
 					else if (p is ExternalSlotMacroParticle)
 					{
@@ -530,52 +529,11 @@ namespace BrainBuilder.Unity
 						{
 							return null;
 						}
-						return new ConstraintFormulaNode(ConstraintKind.EQUALS, this.ConvertTermParticle(p), new BooleanConstantTermNode(true));
+						return new ConstraintFormulaNode(ConstraintKind.Equality, this.ConvertTermParticle(p), new BooleanConstantTermNode(true));
 					}
 					else if (p is ValueDefinitionMacroParticle)
 					{
-						// Desugar definitions
-						ValueDefinitionMacroParticle vpd = (ValueDefinitionMacroParticle)p;
-						ValueDefinition vd = vpd.Definition;
-
-						// Definitions are cached per ValueDefinition, so the equation is looked up
-						// only once per converter.
-						if (!this.valueDefinitions.ContainsKey(vd))
-						{
-							// use this side to check against later
-							if (!this.AddValueDefinition(vpd))
-							{
-								return null;
-							}
-						}
-
-						Dictionary<String, LiteralParticle> conditionLiterals = new Dictionary<string, LiteralParticle>();
-						Particle conditionParticle = this.valueDefinitions[vd][0];
-						Particle effectParticle = this.valueDefinitions[vd][1];
-
-						// give the definition an owning controller if it has none
-						if (valueDefinitions[vd][0].TopmostParent().Owner.Owner.Owner == null)
-						{
-							valueDefinitions[vd][0].TopmostParent().Owner.Owner.Owner = formulaController;
-						}
-
-						CanonicalizeParticle(conditionParticle, conditionLiterals);
-						CanonicalizeParticle(effectParticle, conditionLiterals);
-						// The condition side's children act as formal parameters for the use
-						// site's children, position by position.
-						var substitutions = this.MakeSubstitutions(p, conditionParticle);
-
-						// The new scope keeps literals inside the definition from taking variables
-						// of the same name in the caller.
-						this.EnterScope();
-						this.CreateLiteralScopeMap(conditionParticle);
-						this.CreateLiteralScopeMap(effectParticle);
-						this.PushSubstitutions(substitutions);
-						IFormulaNode body = this.ConvertParticle(effectParticle);
-						this.PopSubstitutions();
-						this.ExitScope();
-
-						return body;
+						return this.ConvertValueDefinition((ValueDefinitionMacroParticle)p, this.ConvertParticle);
 					}
 					break;
 
@@ -601,11 +559,11 @@ namespace BrainBuilder.Unity
 				case ParticleKind.NullTest:
 					ITermNode expr = ConvertTermParticle(p.AsNullTest.Operand);
                     // A cast is removed so the null test applies to the value that was cast.
-                    if(expr.NodeType == TermNodeType.CAST)
+                    if(expr.NodeType == TermNodeType.Cast)
                     {
 						expr = ((CastTermNode)expr).Operand;
                     }
-					return new ConstraintFormulaNode(ConstraintKind.IS_NULL, expr, new NullConstantTermNode());
+					return new ConstraintFormulaNode(ConstraintKind.IdentityEquality, expr, new NullConstantTermNode());
 			}
 
 			return null;
@@ -723,13 +681,13 @@ namespace BrainBuilder.Unity
 					return new IntegerConstantTermNode(p.AsIntegerConstant.IntegerValue);
 
 				case ParticleKind.Negation:
-					return new UnaryOperationTermNode(UnaryOperationKind.NOT, ConvertTermParticle(p.AsNegation.Operand));
+					return new UnaryOperationTermNode(UnaryOperationKind.BooleanNegation, ConvertTermParticle(p.AsNegation.Operand));
 
 				case ParticleKind.StringConstant:
 					return new StringConstantTermNode(p.AsStringConstant.StringValue);
 
 				case ParticleKind.UnaryMinus:
-					return new UnaryOperationTermNode(UnaryOperationKind.MINUS, ConvertTermParticle(p.AsUnaryMinus.Operand));
+					return new UnaryOperationTermNode(UnaryOperationKind.NumericNegation, ConvertTermParticle(p.AsUnaryMinus.Operand));
 
 				case ParticleKind.Macro:
 					return ConvertMacroParticle((MacroParticle)p);
@@ -746,6 +704,101 @@ namespace BrainBuilder.Unity
 			}
 
 			throw new ArgumentException("Unknown term node " + p);
+		}
+
+		/// <summary>
+		/// Desugars a use of a value definition: the definition's effect side, converted by convert in a new
+		/// scope with the definition's formal arguments standing for the use's arguments; null when the
+		/// definition is not found.
+		/// </summary>
+		private T ConvertValueDefinition<T>(ValueDefinitionMacroParticle vpd, Func<Particle, T> convert) where T : class
+		{
+			// Desugar definitions
+			ValueDefinition vd = vpd.Definition;
+
+			// Definitions are cached per ValueDefinition, so the equation is looked up
+			// only once per converter.
+			if (!this.valueDefinitions.ContainsKey(vd))
+			{
+				// use this side to check against later
+				if (!this.AddValueDefinition(vpd))
+				{
+					return null;
+				}
+			}
+
+			Dictionary<String, LiteralParticle> conditionLiterals = new Dictionary<string, LiteralParticle>();
+			Particle conditionParticle = this.valueDefinitions[vd][0];
+			Particle effectParticle = this.valueDefinitions[vd][1];
+
+			// give the definition an owning controller if it has none
+			if (valueDefinitions[vd][0].TopmostParent().Owner.Owner.Owner == null)
+			{
+				valueDefinitions[vd][0].TopmostParent().Owner.Owner.Owner = formulaController;
+			}
+
+			CanonicalizeParticle(conditionParticle, conditionLiterals);
+			CanonicalizeParticle(effectParticle, conditionLiterals);
+			// The condition side's children act as formal parameters for the use
+			// site's children, position by position.
+			var substitutions = this.MakeSubstitutions(vpd, conditionParticle);
+
+			// The new scope keeps literals inside the definition from taking variables
+			// of the same name in the caller.
+			this.EnterScope();
+			this.CreateLiteralScopeMap(conditionParticle);
+			this.CreateLiteralScopeMap(effectParticle);
+			this.PushSubstitutions(substitutions);
+			T body = convert(effectParticle);
+			this.PopSubstitutions();
+			this.ExitScope();
+
+			return body;
+		}
+
+		/// <summary>
+		/// Converts a macro particle used as a value: a slot is its entry in the slot values of the Brain on
+		/// "this", an external slot the same on the GameObject its operand gives, and a custom value its
+		/// definition's value.
+		/// </summary>
+		private ITermNode ConvertMacroParticle(MacroParticle p)
+		{
+			if (p is SlotMacroParticle)
+			{
+				SlotMacroParticle smp = (SlotMacroParticle)p;
+				return SlotValue(new ConstantTermNode(thisConstant), new IntegerConstantTermNode(brain.IndexOfSlot(smp.BrainData, smp.Slot.Name)), smp.Slot.Type);
+			}
+			else if (p is ExternalSlotMacroParticle)
+			{
+				ExternalSlotMacroParticle esmp = (ExternalSlotMacroParticle)p;
+				ITermNode gameObject = ConvertTermParticle(esmp.Operand);
+				// The other Brain's slot table is its own, so the index is looked up when the rule runs.
+				ITermNode index = new FunctionApplicationTermNode(typeof(Brain).GetMethod("IndexOfSlot", new[] { typeof(string), typeof(string) }),
+					new ITermNode[] { BrainOf(gameObject), new StringConstantTermNode(esmp.BrainData.Name), new StringConstantTermNode(esmp.Slot.Name) });
+				return SlotValue(gameObject, index, esmp.Slot.Type);
+			}
+			else if (p is ValueDefinitionMacroParticle)
+			{
+				return this.ConvertValueDefinition((ValueDefinitionMacroParticle)p, this.ConvertTermParticle);
+			}
+			throw new ArgumentException("Unknown term node " + p);
+		}
+
+		/// <summary>
+		/// Element index of the Brain field Slot[type name]Values; a slot of any other type is read from
+		/// SlotObjectValues and cast to its type.
+		/// </summary>
+		private static ITermNode SlotValue(ITermNode gameObject, ITermNode index, Type type)
+		{
+			FieldInfo values = typeof(Brain).GetField("Slot" + type.Name + "Values") ?? typeof(Brain).GetField("SlotObjectValues");
+			ITermNode element = new ArrayAccessTermNode(new FunctionApplicationTermNode(values, new[] { BrainOf(gameObject) }), index);
+			return values.FieldType.GetElementType() == type ? element : new CastTermNode(element, type);
+		}
+
+		private static ITermNode BrainOf(ITermNode gameObject)
+		{
+			MethodInfo getComponent = typeof(UnityEngine.GameObject).GetMethods().First(m => m.Name == "GetComponent" && m.IsGenericMethodDefinition);
+			return new FunctionApplicationTermNode(getComponent.MakeGenericMethod(typeof(Brain)), new[] { gameObject });
 		}
 
 		/// <summary>
@@ -821,7 +874,7 @@ namespace BrainBuilder.Unity
 			{
 				if (body != null)
 				{
-					body = new BinaryConnectiveFormulaNode(BinaryConnectiveKind.CONJUNCTION, body, this.ConvertPrefabApplication(application, start + 1));
+					body = new BinaryConnectiveFormulaNode(BinaryConnectiveKind.Conjunction, body, this.ConvertPrefabApplication(application, start + 1));
 				}
 			}
 		
@@ -840,13 +893,13 @@ namespace BrainBuilder.Unity
 			// The array is sized from the highest index Define can give. Three variables with
 			// indices 1 to 3 give a length-4 array, with the primary variable at 0.
 			VariableInfo[] result = new VariableInfo[vs.Count + 1];
-			result[0] = new VariableInfo(VariableTypeKind.PRIMARY, null, null);
+			result[0] = new VariableInfo(VariableTypeKind.Timepoint, null, null);
 			foreach (IndexedVariableInfo v in vs)
 			{
 				result[v.Index] = v.Info;
 			}
 
-			return new QuantifierFormulaNode(QuantifierKind.UNIVERSAL, formula, result);
+			return new QuantifierFormulaNode(QuantifierKind.Universal, formula, result);
 		}
 
 		private class IndexedVariableInfo
@@ -909,7 +962,7 @@ namespace BrainBuilder.Unity
 				type = type.GetElementType();
 			}
 			// The first use of a literal in a scope defines it; later uses reuse the same index.
-			VariableTermNode n = this.Get(p) ?? this.Define(p, new VariableInfo(VariableTypeKind.FUNCTION, type, null));
+			VariableTermNode n = this.Get(p) ?? this.Define(p, new VariableInfo(VariableTypeKind.MSILType, type, null));
 			return n;
 		}
 
@@ -981,7 +1034,7 @@ namespace BrainBuilder.Unity
 
 			IEnumerable<Particle> particles = impl.Conjunctions.First().Particles;
 			Func<Particle, bool> isDefinition = p => p.Kind == ParticleKind.Predicate
-							 && p.AsPredicate.Predicate == PredicateKind.Equals
+							 && p.AsPredicate.Predicate == PredicateKind.Equality
 							 && (p.AsPredicate.Left is ValueDefinitionMacroParticle != p.AsPredicate.Right is ValueDefinitionMacroParticle);
 			// An empty conjunction counts as a value definition, because All returns true on an
 			// empty sequence.

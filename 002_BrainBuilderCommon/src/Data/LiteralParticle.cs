@@ -57,14 +57,14 @@ namespace BrainBuilder.Common.Data
         {
             // Both links must exist: the top particle's conjunction and that conjunction's
             // implication.
-            if (TopmostParent().Owner == null || TopmostParent().Owner.Owner == null)
+            if (this.TopmostParent().Owner == null || this.TopmostParent().Owner.Owner == null)
             {
                 return null;
             }
 
             // Only top-level particles are scanned, so predicates nested inside other particles
             // are not found.
-            foreach (var particle in TopmostParent().Owner.Owner.Particles)
+            foreach (var particle in this.TopmostParent().Owner.Owner.Particles)
             {
                 if (particle.Kind == ParticleKind.Predicate)
                 {

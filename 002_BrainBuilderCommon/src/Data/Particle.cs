@@ -209,7 +209,7 @@ namespace BrainBuilder.Common.Data
 			return p.Parent == null ? p : p.Parent.TopmostParent();
 		}
 
-		public static string RewriteTypename(Type t)
+		public static string RewriteTypename(this Type t)
 		{
 			return TypenameRewrites.ContainsKey(t) ? TypenameRewrites[t] : t.Name;
 		}

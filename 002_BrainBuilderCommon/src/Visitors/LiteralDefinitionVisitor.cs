@@ -37,7 +37,7 @@ namespace BrainBuilder.Common.Visitors
       }
 
       // check for declaration / assignment form
-      if(p.Arguments.Length > 1 && p.Arguments[0].Kind == ParticleKind.LiteralReferencedParameter)
+      if(p.Arguments.Length > 1 && p.Arguments[0].Kind == ParticleKind.Literal)
       {
         yield return p.Arguments[0].AsLiteral;
       }

@@ -2,7 +2,6 @@ using BrainBuilder.Unity.Model;
 using BrainBuilder.Unity.Interfaces;
 using BrainBuilder.Common;
 using BrainBuilder.Common.Data;
-using BrainBuilder.Common.Data.Visitor;
 using BrainBuilder.Unity.Storage;
 using Edge = BrainBuilder.Common.Data.Conjunction;
 using UnityEngine;

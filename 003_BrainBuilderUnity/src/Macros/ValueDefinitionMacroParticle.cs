@@ -6,8 +6,6 @@ using BrainBuilder.Unity.Storage;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using BrainBuilder.Common.Data.Visitor;
-using BrainBuilder.Common.Data.Automation;
 using Edge = BrainBuilder.Common.Data.Conjunction;
 using BrainBuilder.Unity;
 
@@ -99,7 +97,7 @@ namespace BrainBuilder.Unity.Macros
 				&& p.Owner.Owner != null
 				&& p.Owner.Owner.Conjunctions.Count() == 1
 				&& p.Kind == ParticleKind.Predicate
-				&& p.AsPredicate.Predicate == PredicateKind.Equals
+				&& p.AsPredicate.Predicate == PredicateKind.Equality
 				&& (p.AsPredicate.Left is ValueDefinitionMacroParticle && ((ValueDefinitionMacroParticle)p.AsPredicate.Left).BrainData == brainData) != (p.AsPredicate.Right is ValueDefinitionMacroParticle && ((ValueDefinitionMacroParticle)p.AsPredicate.Right).BrainData == brainData);
 		}
 		

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BrainBuilder.Common;
+using BrainBuilder.Common.Data;
 using BrainBuilder.Unity.Interfaces;
 using BrainBuilder.Unity.Storage;
 using BrainBuilder.Unity.Macros;

@@ -13,7 +13,7 @@ namespace BrainBuilder.Unity.Visitors
 {
 /// <summary>
 /// Adds the Unity-specific particle kinds to the base type-constraint pass; each Visit records
-/// AssignableFrom constraints on the substituted particle and then recurses into its operands.
+/// SubtypeOrEqual constraints on the substituted particle and then recurses into its operands.
 /// </summary>
 public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleVisitor<bool>
 {
@@ -43,7 +43,7 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
         {
             var arg = p.Arguments[i];
             
-            Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(arg)), TypeConstraintKind.AssignableFrom, 
+            Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(arg)), TypeConstraintKind.SubtypeOrEqual, 
                                       new TypeReference(p.Event.ArgTypes[i]));
             GetSubstitution(arg).Accept(this);
         }
@@ -56,11 +56,11 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
         // add first and recurse after.
         GetSubstitution(p.Operand).Accept(this);
         Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p.Operand)), 
-                                  TypeConstraintKind.AssignableFrom, 
+                                  TypeConstraintKind.SubtypeOrEqual, 
                                   new TypeReference(typeof(GameObject)));
         
         Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p)), 
-                                  TypeConstraintKind.AssignableFrom, 
+                                  TypeConstraintKind.SubtypeOrEqual, 
                                   new TypeReference(p.NativeType));
         return true;
     }
@@ -77,7 +77,7 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
             if (!p.IsDefinition())
             {
                 Constraints.AddConstraint(Constraints.ReferenceForParticle(substitution),
-                                  TypeConstraintKind.AssignableFrom,
+                                  TypeConstraintKind.SubtypeOrEqual,
                                   new TypeReference(p.Prefab.ArgTypes[i]));
             }
 
@@ -90,7 +90,7 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
     {
         // A slot reference takes the slot's declared type and has no operands to visit.
         Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p)), 
-                                  TypeConstraintKind.AssignableFrom, 
+                                  TypeConstraintKind.SubtypeOrEqual, 
                                   new TypeReference(p.Slot.Type));
         return true;
     }
@@ -164,12 +164,12 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
         for (var i = 0; i < p.Arguments.Count; i++)
         {
             Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p.Arguments[i])),
-                                  TypeConstraintKind.AssignableFrom,
+                                  TypeConstraintKind.SubtypeOrEqual,
                                   signature[i] ?? Constraints.ReferenceForParticle(inside.Arguments[i]));
         }
 
         Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p)),
-                                  TypeConstraintKind.AssignableFrom,
+                                  TypeConstraintKind.SubtypeOrEqual,
                                   returnType);
 
         foreach (var arg in p.Arguments)
