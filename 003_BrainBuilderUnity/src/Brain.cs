@@ -306,7 +306,7 @@ namespace BrainBuilder.Unity
       {
         if (!brainDataPred(bd)) continue;
 
-        var impls = bd.Implications.Select(json => Materializer<Brain>.Materialize(json, this));
+        var impls = bd.Implications.Select(json => Materializer<MaterializerContext>.Materialize(json, new MaterializerContext(bd)));
         foreach (var impl in impls)
         {
           foreach (var particle in impl.Particles.SelectMany(p1 => p1.PreorderTraversal()))
@@ -841,6 +841,15 @@ namespace BrainBuilder.Unity
 
     public void RemoveUnusedBrainDataItems()
     {
+      foreach (var bd in BrainDatas.Where(bd => bd != null))
+      {
+        foreach (var slot in bd.GameObjectSlots.Where(s => !IsSlotInstantiated(s)).ToArray())
+          RemoveSlot(slot);
+        foreach (var prefab in bd.ParticlePrefabs.Where(p => !IsPrefabInstantiated(p)).ToArray())
+          RemovePrefab(prefab);
+        foreach (var definition in bd.ValueDefinitions.Where(d => !IsValueDefinitionInstantiated(d)).ToArray())
+          RemoveValueDefinition(definition);
+      }
     }
 
     private void InitBrainDatas()

@@ -14,6 +14,11 @@ namespace BrainBuilder.Common.Visitors
 
 		protected static DeepCopyParticleVisitorFactory CurrentFactory = () => new DeepCopyParticleVisitor();
 
+		public static DeepCopyParticleVisitor Create()
+		{
+			return CurrentFactory();
+		}
+
 		public Particle Visit(AssignmentParticle p)
 		{
 			return PostDeepCopy(p, new AssignmentParticle(p.Target.Accept(this), p.Value.Accept(this)));

@@ -24,6 +24,11 @@ namespace BrainBuilder.Common.Visitors
     protected static LiteralDefinitionVisitorFactory CurrentFactory = (HashSet<LiteralParticle> d) =>
       new LiteralDefinitionVisitor(d);
 
+    public static LiteralDefinitionVisitor Create(HashSet<LiteralParticle> definedLiterals)
+    {
+      return CurrentFactory(definedLiterals);
+    }
+
     /// <summary>
     /// Child definitions are yielded before this call's own definition, following the order in the
     /// tree.

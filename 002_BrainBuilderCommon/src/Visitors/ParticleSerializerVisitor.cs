@@ -12,6 +12,11 @@ namespace BrainBuilder.Common.Visitors
     // default to a new instance
     protected static ParticleSerializerVisitorFactory CurrentFactory = () => new ParticleSerializerVisitor();
 
+    public static ParticleSerializerVisitor Create()
+    {
+      return CurrentFactory();
+    }
+
     public ParticleSerializerVisitor()
     {
     }

@@ -41,6 +41,11 @@ namespace BrainBuilder.Common.Visitors
 				return new TypeConstraintVisitor(c, s);
 			};
 
+		public static TypeConstraintVisitor Create(ITypeConstraintCollection constraints, Dictionary<Particle, Particle> substitutions)
+		{
+			return CurrentFactory(constraints, substitutions);
+		}
+
 		public bool Visit(AssignmentParticle p)
 		{
 			var target = this.GetSubstitution(p.Target);
