@@ -254,6 +254,7 @@ namespace Tests
                 Rule(Assign(Float(2f), "Value", Int(2))),
                 Rule(new ArrayAssignmentFormulaNode(Now, Get("Items"), Int(0), Int(5))),
                 Rule(Assign(later, "Speed", Float(3f))),
+                Rule(Assign(later, "Value", Int(4))),
                 Rule(new ArrayAssignmentFormulaNode(later, Get("Items"), Int(1), Int(6))));
             var subject = new Subject();
             var ri = Ticks(0, 1);
@@ -263,7 +264,7 @@ namespace Tests
             ri.EventQueue.Advance(1.5f);
             Assert.Equal(0f, subject.Speed);
             ri.EventQueue.Advance(2f);
-            Assert.Equal((3f, 6), (subject.Speed, subject.Items[1]));
+            Assert.Equal((3f, 4, 6), (subject.Speed, subject.Value, subject.Items[1]));
 
             ri.CurrentTick = 2.5f;
             Run(problem, ri, subject);
