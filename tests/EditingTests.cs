@@ -90,6 +90,9 @@ namespace Tests
             brain.DidRenameSlot(player, label, "label");
             Assert.Equal(new[] { "Player/alive", "Player/hits", "Player/speed", "Player/target", "Player/zlabel" }, Table(brain));
             Assert.Equal(("hero", 9f), (brain.SlotStringValues[4], brain.SlotSingleValues[brain.IndexOfSlot(player, "speed")]));
+            label.Name = "blabel";
+            brain.OnSlotRename(player, label, "zlabel");
+            Assert.Equal(("Player/blabel", "hero"), (Table(brain)[4], brain.SlotStringValues[4]));
         }
 
         [Fact]
