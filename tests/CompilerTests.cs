@@ -37,11 +37,13 @@ namespace Tests
         public Money Wallet;
         public Pair Pair = new Pair { A = 1, B = 2 };
         public int[] Items = { 10, 20, 30 };
+        public float[] Weights = { 0f, 0f };
         public readonly List<string> Calls = new List<string>();
         public int Value { get; set; }
 
         public bool Mark(string s) { Calls.Add(s); return true; }
         public void Act(string s) { Calls.Add(s); }
+        public void Move(float by) { Calls.Add("move " + by); }
         public int Twice(int x) => 2 * x;
         public static int Sum(int a, int b) => a + b;
 
@@ -58,6 +60,11 @@ namespace Tests
     public class Evaluator : IConstantEvaluator
     {
         public T ObjectForConstant<T>(Constant constant) => (T)(object)42;
+    }
+
+    public class Sets : Dictionary<SynoTor.Common.Data.Set, IEnumerable>, IEnvironment
+    {
+        public IEnumerable<T> ObjectsInSet<T>(SynoTor.Common.Data.Set set) => this[set].Cast<T>();
     }
 
     public class Flagged : UnityEngine.Component
@@ -91,9 +98,9 @@ namespace Tests
         internal static IFormulaNode Rule(IFormulaNode body, params VariableInfo[] more) =>
             new QuantifierFormulaNode(QuantifierKind.Universal, body, new[] { Timepoint }.Concat(more).ToArray());
 
-        internal static RuntimeInfo Ticks(float last, float current, Constant[] constants = null, IConstantEvaluator evaluator = null, SynoTor.Common.Data.Set[] sets = null)
+        internal static RuntimeInfo Ticks(float last, float current, Constant[] constants = null, IConstantEvaluator evaluator = null, SynoTor.Common.Data.Set[] sets = null, IEnvironment environment = null)
         {
-            var ri = new RuntimeInfo(constants ?? new Constant[0], evaluator, sets ?? new SynoTor.Common.Data.Set[0], new UnityEnvironment());
+            var ri = new RuntimeInfo(constants ?? new Constant[0], evaluator, sets ?? new SynoTor.Common.Data.Set[0], environment ?? new UnityEnvironment());
             ri.CurrentTick = last;
             ri.CurrentTick = current;
             return ri;
@@ -217,6 +224,35 @@ namespace Tests
         }
 
         [Fact]
+        public void SetVariablesAreComparedInBareConstraintsAndWrittenThrough()
+        {
+            var xs = new SynoTor.Common.Data.Set();
+            var ys = new SynoTor.Common.Data.Set();
+            var subjects = new[] { new Subject { Count = 1 }, new Subject { Count = 2 } };
+            var env = new Sets { [xs] = new[] { 2, 4, 6 }, [ys] = new[] { 5, 9, 13 } };
+            var x = new VariableInfo(VariableTypeKind.MSILType, typeof(int), xs);
+            var y = new VariableInfo(VariableTypeKind.MSILType, typeof(int), ys);
+            var varY = new VariableTermNode(0, 0);
+            bool Check(QuantifierKind kind, IFormulaNode body, params VariableInfo[] vars) =>
+                Run(new Problem(new Constant[0], new[] { xs, ys }, new QuantifierFormulaNode(kind, body, vars)), Ticks(0, 1, sets: new[] { xs, ys }, environment: env), new Subject());
+            Assert.False(Check(QuantifierKind.Universal, new ConstraintFormulaNode(ConstraintKind.LessThan, varY, Int(10)), y));
+            Assert.False(Check(QuantifierKind.Existential, new ConstraintFormulaNode(ConstraintKind.Equality, varY, Int(4)), y));
+            Assert.True(Check(QuantifierKind.Existential, new ConstraintFormulaNode(ConstraintKind.Equality, varY, Int(9)), y));
+            Assert.False(Check(QuantifierKind.Universal, new ConstraintFormulaNode(ConstraintKind.LessThan, varY, new VariableTermNode(0, 1)), x, y));
+
+            env[ys] = subjects;
+            var each = new VariableInfo(VariableTypeKind.MSILType, typeof(Subject), ys);
+            var item = new VariableTermNode(0, 1);
+            var ri = Ticks(0, 1, sets: new[] { ys }, environment: env);
+            Run(new Problem(new Constant[0], new[] { ys }, Rule(And(
+                new AssignmentFormulaNode(Now, M("Count"), new[] { item }, Plus(Fn(M("Count"), item), Int(100))),
+                new AssignmentFormulaNode(Plus(Now, Float(1f)), M("Value"), new[] { item }, Fn(M("Count"), item))), each)), ri, new Subject());
+            Assert.Equal(new[] { 101, 102 }, subjects.Select(s => s.Count));
+            ri.EventQueue.Advance(2f);
+            Assert.Equal(new[] { 101, 102 }, subjects.Select(s => s.Value));
+        }
+
+        [Fact]
         public void TermsEvaluateOperatorsMembersAndConstants()
         {
             var subject = new Subject { Count = 3, Value = 9, Wallet = new Money(5) };
@@ -253,9 +289,10 @@ namespace Tests
                 Rule(Assign(Now, "Count", Int(1))),
                 Rule(Assign(Float(2f), "Value", Int(2))),
                 Rule(new ArrayAssignmentFormulaNode(Now, Get("Items"), Int(0), Int(5))),
-                Rule(Assign(later, "Speed", Float(3f))),
+                Rule(Assign(later, "Speed", Int(3))),
                 Rule(Assign(later, "Value", Int(4))),
-                Rule(new ArrayAssignmentFormulaNode(later, Get("Items"), Int(1), Int(6))));
+                Rule(new ArrayAssignmentFormulaNode(later, Get("Items"), Int(1), Int(6))),
+                Rule(new ArrayAssignmentFormulaNode(later, Get("Weights"), Int(1), Int(7))));
             var subject = new Subject();
             var ri = Ticks(0, 1);
             Run(problem, ri, subject);
@@ -264,7 +301,7 @@ namespace Tests
             ri.EventQueue.Advance(1.5f);
             Assert.Equal(0f, subject.Speed);
             ri.EventQueue.Advance(2f);
-            Assert.Equal((3f, 4, 6), (subject.Speed, subject.Value, subject.Items[1]));
+            Assert.Equal((3f, 4, 6, 7f), (subject.Speed, subject.Value, subject.Items[1], subject.Weights[1]));
 
             ri.CurrentTick = 2.5f;
             Run(problem, ri, subject);
@@ -276,17 +313,22 @@ namespace Tests
         {
             var subject = new Subject();
             var ri = Ticks(0, 1);
-            Run(new Problem(new Constant[0], new SynoTor.Common.Data.Set[0],
+            Assert.True(Run(new Problem(new Constant[0], new SynoTor.Common.Data.Set[0],
                 Rule(Act(Now, "now")),
+                Rule(new AtomicActionOccurrenceFormulaNode(Now, Fn(M("Mark"), Self, Str("returns")))),
                 Rule(Act(Float(1f), "at1")),
+                Rule(Act(Int(1), "int1")),
                 Rule(Act(Float(5f), "at5")),
+                Rule(Act(Int(5), "int5")),
                 Rule(Act(Plus(Now, Float(2f)), "queued")),
-                Rule(new DurationalActionOccurrenceFormulaNode(Now, Plus(Now, Float(1f)), Fn(M("Act"), Self, Str("span"))))), ri, subject);
-            Assert.Equal(new[] { "now", "at1" }, subject.Calls);
+                Rule(new AtomicActionOccurrenceFormulaNode(Plus(Now, Float(2f)), Fn(M("Move"), Self, Int(3)))),
+                Rule(new DurationalActionOccurrenceFormulaNode(Now, Plus(Now, Float(1f)), Fn(M("Act"), Self, Str("span")))),
+                Rule(new DurationalActionOccurrenceFormulaNode(Int(1), Int(2), Fn(M("Move"), Self, Int(4))))), ri, subject));
+            Assert.Equal(new[] { "now", "returns", "at1", "int1" }, subject.Calls);
 
             foreach (var t in new[] { 1f, 1.5f, 2f, 2.5f, 3f })
                 ri.EventQueue.Advance(t);
-            Assert.Equal(new[] { "now", "at1", "span", "span", "span", "queued" }, subject.Calls);
+            Assert.Equal(new[] { "now", "returns", "at1", "int1", "span", "move 4", "span", "move 4", "span", "move 4", "queued", "move 3" }, subject.Calls);
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace SynoTor.Compiler.Generators
 
                 // if #t == Time goto trueLabel:
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (info);
+                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Timepoint, frame), info);
                 // When the timepoint is not the current time, this jumps past the action straight
                 // to pushing true, so a mismatched time still counts as satisfied.
                 info.Generator.Emit (OpCodes.Brfalse, trueLabel);
@@ -99,6 +99,9 @@ namespace SynoTor.Compiler.Generators
             } else if (TE.IsTimepointNow(formula.Timepoint, frame)) {
                 // timepoint is directly on the stack, generate call to the function with no further event queuing required.
                 TermGenerator.Generate (formula.Action, info, frame, false, false);
+                if (TE.TypeOfTerm(formula.Action, frame) != typeof(void)) {
+                    info.Generator.Emit (OpCodes.Pop);
+                }
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
             } else {
                 FunctionApplicationTermNode action = (FunctionApplicationTermNode) formula.Action;
@@ -123,6 +126,7 @@ namespace SynoTor.Compiler.Generators
                 info.Generator.Emit (OpCodes.Ldc_I4_0);
                 for (int i = 0; i < action.Args.Length; i++) {
                     TermGenerator.Generate (action.Args [i], info, frame, false, false);
+                    TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
                 }
                 // The action is not called here. Its arguments are evaluated now and wrapped in an
                 // enumerator that the event runs later.
@@ -163,11 +167,12 @@ namespace SynoTor.Compiler.Generators
                 LocalBuilder start = info.Generator.DeclareLocal (typeof(float));
 
                 TermGenerator.Generate (formula.StartTime, info, frame, false, false);
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.StartTime, frame), typeof(float), info);
                 // The start value is kept in a local so the enqueuement can reuse it without
                 // generating the term a second time.
                 info.Generator.Emit (OpCodes.Dup); // stack is { start, start }
                 info.Generator.Emit (OpCodes.Stloc, start); // stack is { start }
-                TermGenerator.GenerateTimepointEquality (info); // stack is { bool }
+                TermGenerator.GenerateTimepointEquality (typeof(float), info); // stack is { bool }
                 info.Generator.Emit (OpCodes.Brfalse, startTimeNot); // stack is { }
 
                 GenerateDurationalActionEnqueuement (formula, info, frame, start);
@@ -204,6 +209,7 @@ namespace SynoTor.Compiler.Generators
                 info.Generator.Emit (OpCodes.Ldloc, start); // stack is { queue, start }
             } else {
                 TermGenerator.Generate (formula.StartTime, info, frame, false, false); // stack is { queue, start }
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.StartTime, frame), typeof(float), info);
             }
 
             // compute the end timepoint for the event.
@@ -214,6 +220,7 @@ namespace SynoTor.Compiler.Generators
                 info.Generator.Emit (OpCodes.Ldc_R4, -1.0f); // stack is { queue, start, end }
             } else {
                 TermGenerator.Generate (formula.EndTime, info, frame, false, false); // stack is { queue, start, end }
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.EndTime, frame), typeof(float), info);
             }
 
             // The bool constructor argument is always false here and in every other event built in
@@ -226,6 +233,7 @@ namespace SynoTor.Compiler.Generators
             } else if (action.Member.MemberType == MemberTypes.Method) {
                 for (int i = 0; i < action.Args.Length; i++) {
                     TermGenerator.Generate (action.Args [i], info, frame, false, false);
+                    TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
                 }
 
                 EnumeratorGenerator.GenerateMethodCallEnumerator ((MethodInfo) action.Member, info);
@@ -268,7 +276,7 @@ namespace SynoTor.Compiler.Generators
 
                 // if #t == Time goto trueLabel:
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (info);
+                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Timepoint, frame), info);
                 info.Generator.Emit (OpCodes.Brfalse, trueLabel);
 
                 // generate the assignment, return true irrespective.
@@ -304,6 +312,7 @@ namespace SynoTor.Compiler.Generators
                 }
 
                 TermGenerator.Generate (formula.Value, info, frame, false, false);
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Value, frame), TE.AssignmentTargetType (formula.Target), info);
                 // The assignment enumerator receives the instance (if any) and the value already
                 // pushed, in that order.
                 EnumeratorGenerator.GenerateAssignmentEnumerator (formula.Target, info);
@@ -332,7 +341,7 @@ namespace SynoTor.Compiler.Generators
 
                 // if #t == Time goto trueLabel:
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (info);
+                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Timepoint, frame), info);
                 info.Generator.Emit (OpCodes.Brfalse, trueLabel);
 
                 // generate the assignment, return true irrespective.
@@ -360,6 +369,7 @@ namespace SynoTor.Compiler.Generators
                 TermGenerator.Generate (formula.Target, info, frame, false, false);
                 TermGenerator.Generate (formula.Index, info, frame, false, false);
                 TermGenerator.Generate (formula.Value, info, frame, false, false);
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Value, frame), TE.TypeOfTerm (formula.Target, frame).GetElementType (), info);
                 // Array, index and value are evaluated now. The store happens when the event runs.
                 EnumeratorGenerator.GenerateArrayAssignmentEnumerator (TE.TypeOfTerm(formula.Target, frame), info);
 
@@ -532,10 +542,10 @@ namespace SynoTor.Compiler.Generators
             // if we're constraining a now-var to a non-now term, we can codegen it through a cheap equality comparison
             if (TE.IsTimepointNow(formula.Left, frame) && !TE.IsTimepointNow(formula.Right, frame) && formula.Constraint == ConstraintKind.Equality) {
                 TermGenerator.Generate (formula.Right, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (info);
+                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Right, frame), info);
             } else if (TE.IsTimepointNow(formula.Right, frame) && !TE.IsTimepointNow(formula.Left, frame) && formula.Constraint == ConstraintKind.Equality) {
                 TermGenerator.Generate (formula.Left, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (info);
+                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Left, frame), info);
             } else if (GenerateLocalAssignment (formula.Left, formula.Right, info, frame)) {
                 return;
             } else if (GenerateLocalAssignment (formula.Right, formula.Left, info, frame)) {
@@ -666,6 +676,7 @@ namespace SynoTor.Compiler.Generators
                 // The current element goes into the quantified variable's local before the inner
                 // loops and body read it.
                 info.Generator.Emit (OpCodes.Stloc, frame.LocalVariables [start]);
+                frame.IsBound [start] = true;
 
                 GenerateQuantifierFrom (formula, info, frame, start + 1, abortLabel, slot);
 

@@ -138,7 +138,7 @@ namespace SynoTor.Compiler.Generators
 				{
 					// An address is needed both for by-ref arguments and for lvalues such as a
 					// struct receiver whose member is written or called.
-					info.Generator.Emit(isByRef || isLvalue ? OpCodes.Ldloca : OpCodes.Ldloc, frame.LookupLocalBuilder(term));
+					info.Generator.Emit(isByRef || (isLvalue && varInfo.RepresentedType.IsValueType) ? OpCodes.Ldloca : OpCodes.Ldloc, frame.LookupLocalBuilder(term));
 					break;
 				}
 				
@@ -490,12 +490,12 @@ namespace SynoTor.Compiler.Generators
 			if(DataInfo.IsTimepointNow(term.Left, frame) && !DataInfo.IsTimepointNow(term.Right, frame) && term.Constraint == ConstraintKind.Equality)
 			{
 				Generate(term.Right, info, frame, false, false);
-				TermGenerator.GenerateTimepointEquality(info);
+				TermGenerator.GenerateTimepointEquality(DataInfo.TypeOfTerm(term.Right, frame), info);
 			}
 			else if(DataInfo.IsTimepointNow(term.Right, frame) && !DataInfo.IsTimepointNow(term.Left, frame) && term.Constraint == ConstraintKind.Equality)
 			{
 				Generate(term.Left, info, frame, false, false);
-				TermGenerator.GenerateTimepointEquality(info);
+				TermGenerator.GenerateTimepointEquality(DataInfo.TypeOfTerm(term.Left, frame), info);
 			}
 			else
 			{
@@ -694,10 +694,12 @@ namespace SynoTor.Compiler.Generators
 		///         on timepoint equality in formulas with "now" directives, be considerate and
 		///         use a different strategy, lest you be payed a visit by the penalty police.
 		/// </remarks>
-		public static void GenerateTimepointEquality(CompilerInfo info)
+		public static void GenerateTimepointEquality(Type type, CompilerInfo info)
 		{
 			// Expects the time value on the stack and replaces it with a bool: last < t && t <=
-			// current, e.g. with last 4 and current 7, only t in 5..7 gives 1.
+			// current, e.g. with last 4 and current 7, only t in 5..7 gives 1. An int time is
+			// compared as a float.
+			GenerateNumericPromotion(type, typeof(float), info);
 			var nextLabel = info.Generator.DefineLabel();
 			var endLabel = info.Generator.DefineLabel();
 			
