@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BrainBuilder.Common.Data;
 using BrainBuilder.Unity;
+using BrainBuilder.Unity.Macros;
+using BrainBuilder.Unity.Model;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +23,7 @@ namespace Tests
         public BrainTests()
         {
             Console.SetOut(_console);
+            UnityIntegration.Init();
         }
 
         public void Dispose()
@@ -43,6 +47,12 @@ namespace Tests
         {
             foreach (var message in messages) _host.Send(brain, message);
         }
+
+        private static Particle Print(Particle message) =>
+            new NativeFunctionParticle(typeof(Debug).GetMethod("Log", new[] { typeof(object) }), new[] { message });
+
+        private static Particle[] On(string name, params Particle[] arguments) =>
+            new Particle[] { new EventMacroParticle(UnityGameEvent.AllEvents.Single(e => e.Name == name), arguments) };
 
         private static string Slot(Brain brain, string name) =>
             Host.SlotValues(brain).Single(l => l.StartsWith("Player/" + name + " =")).Split('=')[1].Trim();
@@ -100,6 +110,31 @@ namespace Tests
         }
 
         [Fact]
+        public void CustomBlocksOfEitherBrainDataAreDefinitionsAndRunWhereUsed()
+        {
+            foreach (var playerFirst in new[] { true, false })
+            {
+                var player = Player();
+                var band = ScriptableObject.CreateInstance<BrainData>();
+                band.name = "Band";
+                band.ParticlePrefabs = new[] { new Prefab { Name = "Tune (%1)", ArgTypes = new[] { typeof(object) } } };
+                var channel = new LiteralParticle("channel", typeof(object));
+                var concat = typeof(string).GetMethod("Concat", new[] { typeof(object), typeof(object) });
+                band.Implications = new[] { EditingTests.Rule(new Particle[] { new PrefabMacroParticle(band, band.ParticlePrefabs[0], new Particle[] { channel }) },
+                    new[] { Print(new NativeFunctionParticle(concat, new Particle[] { new StringConstantParticle("tune "), channel })) }) };
+                player.Implications = player.Implications.Concat(new[] { EditingTests.Rule(On("OnMouseDown"),
+                    new Particle[] { new PrefabMacroParticle(band, band.ParticlePrefabs[0], new Particle[] { new StringConstantParticle("x") }) }) }).ToArray();
+
+                var brain = Start(playerFirst ? new[] { player, band } : new[] { band, player });
+                Send(brain, "Update");
+                Assert.Equal((0, 0), (Logged("tune "), Logged("echo")));
+                Send(brain, "OnMouseDown");
+                Assert.Equal((1, 1), (Logged("tune x"), Logged("echo")));
+                _console.GetStringBuilder().Clear();
+            }
+        }
+
+        [Fact]
         public void CustomValuesServeAsValueAndAsCondition()
         {
             var brain = Start(Player());
@@ -115,6 +150,24 @@ namespace Tests
             var brain = Start(Player());
             Send(brain, "OnTriggerEnter:Enemy", "OnTriggerEnter:Enemy");
             Assert.Equal(("0", "2"), (Slot(brain, "hits"), Slot(_host.Spawn("Enemy"), "hits")));
+        }
+
+        [Fact]
+        public void MessagesTakeEnumsAndOtherEngineTypesAsArguments()
+        {
+            var player = Player();
+            var mode = new LiteralParticle("mode", typeof(NetworkDisconnection));
+            var collision = new LiteralParticle("collision", typeof(Collision));
+            var info = new LiteralParticle("info", typeof(NetworkMessageInfo));
+            player.Implications = new[]
+            {
+                EditingTests.Rule(On("OnDisconnectedFromServer", mode), new[] { Print(mode) }),
+                EditingTests.Rule(On("OnCollisionEnter", collision), new[] { Print(collision) }),
+                EditingTests.Rule(On("OnSerializeNetworkView", new LiteralParticle("stream", typeof(BitStream)), info), new[] { Print(info) })
+            };
+            var brain = Start(player);
+            Send(brain, "OnDisconnectedFromServer:LostConnection", "OnCollisionEnter:wall", "OnSerializeNetworkView:stream,info");
+            Assert.Equal(new[] { "LostConnection", "UnityEngine.Collision", "UnityEngine.NetworkMessageInfo" }, Log.Skip(1));
         }
 
         [Fact]

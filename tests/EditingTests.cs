@@ -139,6 +139,8 @@ namespace Tests
         {
             var player = BrainTests.Player();
             var brain = Editing(player);
+            var heat = brain.AddSlot(player, "heat");
+            player.Implications = player.Implications.Concat(new[] { Rule(new Particle[] { new NullTestParticle(new ExternalSlotMacroParticle(player, heat, new ConstantParticle("this", typeof(GameObject)))) }) }).ToArray();
             var jump = brain.AddParticlePrefab(player, "Jump", 2);
             Assert.Equal(("Jump (%1,%2)", "Jump 2 (%1,%2)"), (jump.Name, brain.AddParticlePrefab(player, "Jump", 2).Name));
             var gap = brain.AddValueDefinition(player, "Gap", 1);
@@ -149,6 +151,7 @@ namespace Tests
             Assert.False(brain.IsPrefabInstantiated(jump));
             Assert.True(brain.IsSlotInstantiated(player.SlotWithName("target")));
             Assert.False(brain.IsSlotInstantiated(brain.AddSlot(player, "spare")));
+            Assert.True(brain.IsSlotInstantiated(heat));
             Assert.True(brain.IsValueDefinitionInstantiated(player.ValueDefinitionWithName("Hurt (%1)")));
             Assert.False(brain.IsValueDefinitionInstantiated(gap));
             Assert.True(brain.AllParticles(p => p.Kind != ParticleKind.Downcast));
@@ -162,7 +165,7 @@ namespace Tests
             Assert.Equal(new object[] { jump, gap }, removed);
 
             brain.RemoveUnusedBrainDataItems();
-            Assert.Equal(new[] { "speed", "hits", "alive", "label", "target" }, player.GameObjectSlots.Select(s => s.Name));
+            Assert.Equal(new[] { "speed", "hits", "alive", "label", "target", "heat" }, player.GameObjectSlots.Select(s => s.Name));
             Assert.Equal(new[] { "Shout (%1)", "Fast", "Echo (%1)" }, player.ParticlePrefabs.Select(p => p.Name));
             Assert.Equal(new[] { "Twice (%1)", "Hurt (%1)" }, player.ValueDefinitions.Select(d => d.Name));
         }
@@ -183,7 +186,7 @@ namespace Tests
             Assert.Same(other, BrainDataRepository.ByName("Other"));
             Assert.Same(player, BrainDataRepository.ByIndex(0));
             Assert.Equal(1, BrainDataRepository.IndexOf(other));
-            Assert.Same(BrainDataRepository.Instance, Resources.Load(BrainDataRepository.Basename, typeof(BrainDataRepository)));
+            Assert.Same(brain.BrainDatas, BrainDataRepository.Instance.BrainDatas);
         }
 
         [Fact]

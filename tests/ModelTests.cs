@@ -219,7 +219,7 @@ namespace Tests
             foreach (var member in members)
                 Assert.Equal(member, MemberSerializer.Deserialize(member.DeclaringType, MemberSerializer.Serialize(member)));
 
-            foreach (var type in new[] { typeof(Vector3), typeof(Brain), typeof(Gen).GetMethod("Pick").GetGenericArguments()[0], typeof(List<>).GetGenericArguments()[0] })
+            foreach (var type in new[] { typeof(Vector3), typeof(Brain), typeof(Gen).GetMethod("Pick").GetGenericArguments()[0], typeof(List<>).GetGenericArguments()[0], typeof(HashSet<>).GetGenericArguments()[0] })
                 Assert.Equal(type, TypeSerializer.Deserialize(TypeSerializer.Serialize(type)));
         }
 

@@ -65,7 +65,7 @@ namespace BrainBuilder.Common
 		private static string SerializeGenericTypeParameter(Type type)
 		{
 			var pos = type.GenericParameterPosition.ToString(CultureInfo.InvariantCulture);
-			return "T" + pos + " " + type.DeclaringType.FullName;
+			return "T" + pos + " " + type.DeclaringType.FullName + "," + type.DeclaringType.Assembly.GetName().Name;
 		}
 
 		private static Type DeserializeGenericParameter(string name)

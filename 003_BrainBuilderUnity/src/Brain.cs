@@ -180,7 +180,8 @@ namespace BrainBuilder.Unity
     {
       // The particle predicate holds for every particle except the one being searched for. So "not
       // all" here means that at least one instance exists.
-      return !AllParticlesInBrainDatas(p => !(p is SlotMacroParticle) || ((SlotMacroParticle)p).Slot != slot, brainDataPred);
+      return !AllParticlesInBrainDatas(p => (!(p is SlotMacroParticle) || ((SlotMacroParticle)p).Slot != slot)
+        && (!(p is ExternalSlotMacroParticle) || ((ExternalSlotMacroParticle)p).Slot != slot), brainDataPred);
     }
 
     /// <summary>
@@ -694,7 +695,8 @@ namespace BrainBuilder.Unity
 
     /// <summary>
     /// The cache is static, so it is shared by every Brain in the process. Two brains that use the
-    /// same BrainData set reuse one compiled type. Entries are never evicted.
+    /// same BrainData set reuse one compiled type. FlushCachedData evicts the entries made from a
+    /// Brain's BrainDatas.
     /// </summary>
     private static List<CachedCompilation> _compilationCache;
 
@@ -736,8 +738,8 @@ namespace BrainBuilder.Unity
     // - We can compile the brain using the JIT frontend.
     private void Compile()
     {
-      // Compile runs at most once per component. Once a compiled brain is held, later calls return
-      // immediately.
+      // Once a compiled brain is held, later calls return immediately, until FlushCachedData drops
+      // it and compiles again.
       if (_brain != null) return;
 
       // AOT Compilation is used by default on iOS when Brain Builder exports

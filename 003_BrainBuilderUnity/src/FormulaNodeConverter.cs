@@ -92,12 +92,13 @@ namespace BrainBuilder.Unity
 		{
 			this.thisConstant = thisConstant;
 			this.brain = brain;
-			// Only the first brain data is kept; ContainsPrefab compares prefab owners against it.
-			this.brainData = brain.BrainDatas[0];
 			Implications = implications;
 		}
 
-		readonly IBrainData brainData;
+		/// <summary>
+		/// The brain data each implication belongs to; ContainsPrefab compares prefab owners against it.
+		/// </summary>
+		Dictionary<Implication, IBrainData> brainDatas;
 
 		/// <summary>
 		/// The controller assigned as owner to implications that have none.
@@ -175,11 +176,13 @@ namespace BrainBuilder.Unity
         {
 			var brainDatas = brain.BrainDatas;
 			var datas = brainDatas.Where(brainData => brainData != null);
+			var owners = new Dictionary<Implication, IBrainData>(new IdentityComparer<Implication>());
 
 			var implications = datas.SelectMany(brainData =>
-				brainData.Implications.Select(json => Materializer<MaterializerContext>.Materialize(json, new MaterializerContext(brainData)))).ToArray();
+				brainData.Implications.Select(json => Materializer<MaterializerContext>.Materialize(json, new MaterializerContext(brainData)))
+					.Select(implication => { owners[implication] = brainData; return implication; })).ToArray();
 			// args[0] is the this constant, so args must hold at least one element.
-			return new FormulaNodeConverter(args[0], brain, implications);
+			return new FormulaNodeConverter(args[0], brain, implications) { brainDatas = owners };
 		}
 
 
@@ -350,7 +353,7 @@ namespace BrainBuilder.Unity
 		private IFormulaNode ConvertImplication(Implication impl)
 		{
 			// Don't bother converting event implications or value definitions
-			if ((impl.Conjunctions.Count() > 1 && ContainsPrefab(impl.Conjunctions.First())) || IsValueDefinition(impl)) {
+			if ((impl.Conjunctions.Count() > 1 && ContainsPrefab(impl.Conjunctions.First(), brainDatas[impl])) || IsValueDefinition(impl)) {
 				return null;
 			}
 
@@ -1010,12 +1013,12 @@ namespace BrainBuilder.Unity
 		}
 
 		/// <summary>
-		/// Returns true iff there is a prefab macro particle in the given conjunction whose target is the brain data associated with this
-		/// converter object.
+		/// Returns true iff there is a prefab macro particle in the given conjunction whose target is the given brain data,
+		/// the one its implication belongs to.
 		/// </summary>
 		/// <param name="conj"></param>
 		/// <returns></returns>
-		private bool ContainsPrefab(Conjunction conj)
+		private bool ContainsPrefab(Conjunction conj, IBrainData brainData)
 		{
 			return conj.Particles.Any(p => p is PrefabMacroParticle && ((PrefabMacroParticle)p).BrainData == brainData);
 		}

@@ -62,8 +62,9 @@ public class Host
 
     /// <summary>
     /// Sends "Message" or "Message:argument,...": an int, float or bool, the GameObject or Collider of
-    /// that name, or a RenderTexture of that name (the first one holds the rendered frame, one white
-    /// pixel), and prints the texture arguments afterwards.
+    /// that name, a RenderTexture of that name (the first one holds the rendered frame, one white
+    /// pixel), an enum's member by name, or a new instance of any other engine type (the text only
+    /// names it), and prints the texture arguments afterwards.
     /// </summary>
     public void Send(Brain brain, string message)
     {
@@ -87,6 +88,8 @@ public class Host
         }
         if (type == typeof(RenderTexture))
             return new RenderTexture { name = text, Pixels = position == 0 ? new[] { new Color(1, 1, 1, 1) } : new Color[0] };
+        if (type.IsEnum) return Enum.Parse(type, text);
+        if (type.Assembly == typeof(GameObject).Assembly) return Activator.CreateInstance(type);
         return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 
