@@ -38,12 +38,14 @@ namespace Tests
         public Pair Pair = new Pair { A = 1, B = 2 };
         public int[] Items = { 10, 20, 30 };
         public float[] Weights = { 0f, 0f };
+        public object[] Bag = new object[2];
         public readonly List<string> Calls = new List<string>();
         public int Value { get; set; }
 
         public bool Mark(string s) { Calls.Add(s); return true; }
         public void Act(string s) { Calls.Add(s); }
         public void Move(float by) { Calls.Add("move " + by); }
+        public void Keep(object o) { Calls.Add("keep " + o); }
         public int Twice(int x) => 2 * x;
         public static int Sum(int a, int b) => a + b;
 
@@ -306,15 +308,30 @@ namespace Tests
             ri.CurrentTick = 2.5f;
             Run(problem, ri, subject);
             Assert.Equal(2, subject.Value);
+
+            // Value types go boxed into reference-typed places; an int time is queued as a float.
+            var boxed = new Subject { Count = 8 };
+            var at8 = Ticks(6, 7);
+            Run(new Problem(new Constant[0], new SynoTor.Common.Data.Set[0],
+                Rule(Assign(Now, "Any", Int(5))),
+                Rule(new ArrayAssignmentFormulaNode(Now, Get("Bag"), Int(1), Float(2.5f))),
+                Rule(Assign(later, "Any", Int(6))),
+                Rule(new ArrayAssignmentFormulaNode(later, Get("Bag"), Int(0), new BooleanConstantTermNode(true))),
+                Rule(Assign(Get("Count"), "Speed", Int(9))),
+                Rule(new ArrayAssignmentFormulaNode(Get("Count"), Get("Items"), Int(2), Int(11)))), at8, boxed);
+            Assert.Equal((5, 2.5f, 0f, 30), ((int)boxed.Any, (float)boxed.Bag[1], boxed.Speed, boxed.Items[2]));
+            at8.EventQueue.Advance(8f);
+            Assert.Equal((6, true, 9f, 11), ((int)boxed.Any, (bool)boxed.Bag[0], boxed.Speed, boxed.Items[2]));
         }
 
         [Fact]
         public void ActionsRunNowAtAConstantTimeQueuedAndOverASpan()
         {
-            var subject = new Subject();
+            var subject = new Subject { Count = 2 };
             var ri = Ticks(0, 1);
             Assert.True(Run(new Problem(new Constant[0], new SynoTor.Common.Data.Set[0],
                 Rule(Act(Now, "now")),
+                Rule(Act(Get("Count"), "at count")),
                 Rule(new AtomicActionOccurrenceFormulaNode(Now, Fn(M("Mark"), Self, Str("returns")))),
                 Rule(Act(Float(1f), "at1")),
                 Rule(Act(Int(1), "int1")),
@@ -322,13 +339,14 @@ namespace Tests
                 Rule(Act(Int(5), "int5")),
                 Rule(Act(Plus(Now, Float(2f)), "queued")),
                 Rule(new AtomicActionOccurrenceFormulaNode(Plus(Now, Float(2f)), Fn(M("Move"), Self, Int(3)))),
-                Rule(new DurationalActionOccurrenceFormulaNode(Now, Plus(Now, Float(1f)), Fn(M("Act"), Self, Str("span")))),
+                Rule(new AtomicActionOccurrenceFormulaNode(Plus(Now, Float(2f)), Fn(M("Keep"), Self, Int(5)))),
+                Rule(new DurationalActionOccurrenceFormulaNode(Now, Plus(Now, Float(1f)), Fn(M("Keep"), Self, Int(7)))),
                 Rule(new DurationalActionOccurrenceFormulaNode(Int(1), Int(2), Fn(M("Move"), Self, Int(4))))), ri, subject));
             Assert.Equal(new[] { "now", "returns", "at1", "int1" }, subject.Calls);
 
             foreach (var t in new[] { 1f, 1.5f, 2f, 2.5f, 3f })
                 ri.EventQueue.Advance(t);
-            Assert.Equal(new[] { "now", "returns", "at1", "int1", "span", "move 4", "span", "move 4", "span", "move 4", "queued", "move 3" }, subject.Calls);
+            Assert.Equal(new[] { "now", "returns", "at1", "int1", "keep 7", "move 4", "keep 7", "move 4", "keep 7", "move 4", "at count", "queued", "move 3", "keep 5" }, subject.Calls);
         }
 
         [Fact]

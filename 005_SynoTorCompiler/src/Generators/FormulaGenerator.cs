@@ -120,6 +120,7 @@ namespace SynoTor.Compiler.Generators
                 // determine the timepoint for the new event.
 
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
                 // The duplicated timepoint becomes both the start and the end of an instantaneous
                 // event. Stack order must match Event(float start, float end, bool, IEnumerator).
                 info.Generator.Emit (OpCodes.Dup);
@@ -127,6 +128,7 @@ namespace SynoTor.Compiler.Generators
                 for (int i = 0; i < action.Args.Length; i++) {
                     TermGenerator.Generate (action.Args [i], info, frame, false, false);
                     TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
+                    TermGenerator.GenerateBoxing (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
                 }
                 // The action is not called here. Its arguments are evaluated now and wrapped in an
                 // enumerator that the event runs later.
@@ -234,6 +236,7 @@ namespace SynoTor.Compiler.Generators
                 for (int i = 0; i < action.Args.Length; i++) {
                     TermGenerator.Generate (action.Args [i], info, frame, false, false);
                     TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
+                    TermGenerator.GenerateBoxing (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
                 }
 
                 EnumeratorGenerator.GenerateMethodCallEnumerator ((MethodInfo) action.Member, info);
@@ -302,6 +305,7 @@ namespace SynoTor.Compiler.Generators
                 // and the enumerator captures the optional target instance and the value at this
                 // moment.
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
                 info.Generator.Emit (OpCodes.Dup);
                 info.Generator.Emit (OpCodes.Ldc_I4_0);
                 
@@ -313,6 +317,7 @@ namespace SynoTor.Compiler.Generators
 
                 TermGenerator.Generate (formula.Value, info, frame, false, false);
                 TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Value, frame), TE.AssignmentTargetType (formula.Target), info);
+                TermGenerator.GenerateBoxing (TE.TypeOfTerm (formula.Value, frame), TE.AssignmentTargetType (formula.Target), info);
                 // The assignment enumerator receives the instance (if any) and the value already
                 // pushed, in that order.
                 EnumeratorGenerator.GenerateAssignmentEnumerator (formula.Target, info);
@@ -364,12 +369,14 @@ namespace SynoTor.Compiler.Generators
                 }
 
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
+                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
                 info.Generator.Emit (OpCodes.Dup);
                 info.Generator.Emit (OpCodes.Ldc_I4_0);
                 TermGenerator.Generate (formula.Target, info, frame, false, false);
                 TermGenerator.Generate (formula.Index, info, frame, false, false);
                 TermGenerator.Generate (formula.Value, info, frame, false, false);
                 TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Value, frame), TE.TypeOfTerm (formula.Target, frame).GetElementType (), info);
+                TermGenerator.GenerateBoxing (TE.TypeOfTerm (formula.Value, frame), TE.TypeOfTerm (formula.Target, frame).GetElementType (), info);
                 // Array, index and value are evaluated now. The store happens when the event runs.
                 EnumeratorGenerator.GenerateArrayAssignmentEnumerator (TE.TypeOfTerm(formula.Target, frame), info);
 
@@ -408,6 +415,7 @@ namespace SynoTor.Compiler.Generators
             // The value is widened to the target member type, for example an int term assigned to
             // a float field.
             TermGenerator.GenerateNumericPromotion (value, target, info);
+            TermGenerator.GenerateBoxing (value, target, info);
 
             // generate the actual assignment code based on the member type.
 
@@ -447,6 +455,7 @@ namespace SynoTor.Compiler.Generators
             // target and value are on the stack, promote if we need to.
             
             TermGenerator.GenerateNumericPromotion (value, target, info);
+            TermGenerator.GenerateBoxing (value, target, info);
 
             // generate the actual assignment code.
 

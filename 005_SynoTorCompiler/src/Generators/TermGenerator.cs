@@ -687,6 +687,15 @@ namespace SynoTor.Compiler.Generators
 			return false;
 		}
 		
+		/// <summary>
+		/// Boxes a value-type value that is stored or passed into a reference-typed place.
+		/// </summary>
+		public static void GenerateBoxing(Type from, Type to, CompilerInfo info)
+		{
+			if (from != null && from.IsValueType && !to.IsValueType)
+				info.Generator.Emit(OpCodes.Box, from);
+		}
+		
 		/// <remarks>
 		/// CAVEAT: This generator will cause the evaluation of the subterms included in this term
 		///         every time the timepoint needs to be checked. Keep this in mind when writing
