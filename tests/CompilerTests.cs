@@ -242,6 +242,14 @@ namespace Tests
             Assert.True(Check(QuantifierKind.Existential, new ConstraintFormulaNode(ConstraintKind.Equality, varY, Int(9)), y));
             Assert.False(Check(QuantifierKind.Universal, new ConstraintFormulaNode(ConstraintKind.LessThan, varY, new VariableTermNode(0, 1)), x, y));
 
+            // A loop left early still disposes its enumerator.
+            var disposed = 0;
+            IEnumerable<int> Tracked() { try { yield return 5; yield return 13; } finally { disposed++; } }
+            env[ys] = Tracked();
+            Assert.False(Check(QuantifierKind.Universal, new ConstraintFormulaNode(ConstraintKind.LessThan, varY, Int(10)), y));
+            Assert.True(Check(QuantifierKind.Existential, new ConstraintFormulaNode(ConstraintKind.Equality, varY, Int(5)), y));
+            Assert.Equal(2, disposed);
+
             env[ys] = subjects;
             var each = new VariableInfo(VariableTypeKind.MSILType, typeof(Subject), ys);
             var item = new VariableTermNode(0, 1);
@@ -341,7 +349,8 @@ namespace Tests
                 Rule(new AtomicActionOccurrenceFormulaNode(Plus(Now, Float(2f)), Fn(M("Move"), Self, Int(3)))),
                 Rule(new AtomicActionOccurrenceFormulaNode(Plus(Now, Float(2f)), Fn(M("Keep"), Self, Int(5)))),
                 Rule(new DurationalActionOccurrenceFormulaNode(Now, Plus(Now, Float(1f)), Fn(M("Keep"), Self, Int(7)))),
-                Rule(new DurationalActionOccurrenceFormulaNode(Int(1), Int(2), Fn(M("Move"), Self, Int(4))))), ri, subject));
+                Rule(new DurationalActionOccurrenceFormulaNode(Int(1), Int(2), Fn(M("Move"), Self, Int(4)))),
+                Rule(new DurationalActionOccurrenceFormulaNode(Float(2f), Plus(Now, Float(1f)), Fn(M("Move"), Self, Int(6))))), ri, subject));
             Assert.Equal(new[] { "now", "returns", "at1", "int1" }, subject.Calls);
 
             foreach (var t in new[] { 1f, 1.5f, 2f, 2.5f, 3f })

@@ -162,7 +162,7 @@ namespace SynoTor.Compiler.Generators
         /// </summary>
         private static void GenerateDurationalActionOccurrence(DurationalActionOccurrenceFormulaNode formula, CompilerInfo info, CompilerFrame frame)
         {
-            if (TE.IsNumericConstant(formula.StartTime) && TE.IsNumericConstant(formula.EndTime)) {
+            if (TE.IsNumericConstant(formula.StartTime)) {
                 // if the start time is known, we can simply aggregate the checks with a comparison to the current time, saving calling codegen twice.
 
                 Label startTimeNot = info.Generator.DefineLabel ();
@@ -645,7 +645,16 @@ namespace SynoTor.Compiler.Generators
         {
             if (start == formula.Variables.Length) {
                 Generate (formula.Formula, info, frame, slot);
-                info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Brfalse : OpCodes.Brtrue, abortLabel);
+                // Inside an enumeration loop the jump leaves its try block, so it must be a leave
+                // for the loop's finally to run.
+                if (Array.Exists (frame.Variables, v => v.Kind != VariableTypeKind.Timepoint && v.Set != null)) {
+                    Label stay = info.Generator.DefineLabel ();
+                    info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Brtrue : OpCodes.Brfalse, stay);
+                    info.Generator.Emit (OpCodes.Leave, abortLabel);
+                    info.Generator.MarkLabel (stay);
+                } else {
+                    info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Brfalse : OpCodes.Brtrue, abortLabel);
+                }
             } else {
                 VariableInfo info2 = frame.Variables [start];
                 // Timepoint variables and variables with no set are not iterated. The recursion

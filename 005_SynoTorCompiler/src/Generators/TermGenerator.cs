@@ -656,10 +656,10 @@ namespace SynoTor.Compiler.Generators
 				from == typeof(ulong))
 			{
 				// Only narrower integers are widened to 64-bit; long to ulong and the reverse emit
-				// nothing and return false.
+				// nothing and return false. A uint is zero-extended, the signed ones sign-extended.
 				if (from != typeof(long) && from != typeof(ulong) && to == typeof(long))
 				{
-					info.Generator.Emit(OpCodes.Conv_I8);
+					info.Generator.Emit(from == typeof(uint) ? OpCodes.Conv_U8 : OpCodes.Conv_I8);
 					return true;
 				}
 				else if (from != typeof(long) && from != typeof(ulong) && to == typeof(ulong))
