@@ -79,6 +79,8 @@ namespace Tests
             Assert.Equal("(a + b) * c", Op(Op(a, BinaryOperationKind.Addition, b), BinaryOperationKind.Multiplication, c).FlattenedString());
             Assert.Equal("a * b - c", Op(Op(Lit("a"), BinaryOperationKind.Multiplication, Lit("b")), BinaryOperationKind.Subtraction, Lit("c")).FlattenedString());
             Assert.Equal("-(a + b)", new UnaryMinusParticle(Op(Lit("a"), BinaryOperationKind.Addition, Lit("b"))).FlattenedString());
+            Assert.Equal("a - (b - c)", Op(Lit("a"), BinaryOperationKind.Subtraction, Op(Lit("b"), BinaryOperationKind.Subtraction, Lit("c"))).FlattenedString());
+            Assert.Equal("a * (b modulo c)", Op(Lit("a"), BinaryOperationKind.Multiplication, Op(Lit("b"), BinaryOperationKind.Modulo, Lit("c"))).FlattenedString());
             Assert.Equal("list[0]", Call(typeof(List<int>), "Item", null, Lit("list", typeof(List<int>)), Int(0)).FlattenedString());
             Assert.Equal("s.Replace(a,b)", Call(typeof(string), "Replace", new[] { typeof(string), typeof(string) }, Lit("s", typeof(string)), Lit("a", typeof(string)), Lit("b", typeof(string))).FlattenedString());
             Assert.Equal("s.Length", Call(typeof(string), "Length", null, Lit("s", typeof(string))).FlattenedString());
@@ -112,6 +114,17 @@ namespace Tests
             var moved = Sum();
             moved.Rect.Origin.X = 40;
             Assert.True(moved.StructureEquals(sum) && !moved.Equals(sum) && Sum().Equals(sum));
+            var minus = new UnaryMinusParticle(Sum());
+            var movedMinus = new UnaryMinusParticle(Sum());
+            movedMinus.Operand.Rect.Origin.X = 40;
+            Assert.True(minus.StructureEquals(movedMinus) && minus.GetStructureHashCode() == movedMinus.GetStructureHashCode());
+            Implication Rule() => new Implication(new[] { new Conjunction(new[] { Sum() }, false) }, false);
+            Assert.Contains(Rule(), new HashSet<Implication> { Rule() });
+            Assert.Contains(Rule().Conjunctions.Single(), new HashSet<Conjunction>(Rule().Conjunctions));
+
+            var both = new PredicateParticle(Lit("x"), Op(Lit("x"), BinaryOperationKind.Addition, Lit("x")), PredicateKind.Equality);
+            both.Replace(p => p.Kind == ParticleKind.Literal, p => Lit("y"));
+            Assert.Equal("y is y + y", both.FlattenedString());
 
             var twelve = Int(12);
             sum.Replace(sum.Children[1], twelve);

@@ -46,8 +46,8 @@ namespace BrainBuilder.Common.Data
         }
 
         /// <summary>
-        /// Only the first matching child is replaced, target before value; a match stops the search
-        /// from going deeper into either child.
+        /// Each child, target before value, is replaced when it matches and searched recursively
+        /// when it does not.
         /// </summary>
         public override void Replace(Func<Particle, bool> old, Func<Particle, Particle> replacement)
         {
@@ -56,16 +56,18 @@ namespace BrainBuilder.Common.Data
                 Target = replacement(Target);
                 OnModified(this);
             }
-            else if (old(Value))
+            else
+            {
+                Target.Replace(old, replacement);
+            }
+
+            if (old(Value))
             {
                 Value = replacement(Value);
                 OnModified(this);
             }
             else
             {
-                // With no direct match, the search recurses into both children, so deeper matches
-                // in each are replaced.
-                Target.Replace(old, replacement);
                 Value.Replace(old, replacement);
             }
 

@@ -48,8 +48,7 @@ namespace BrainBuilder.Common.Data
         }
 
         /// <summary>
-        /// A direct match on Left wins and Right is then neither checked nor searched; when neither
-        /// matches, both subtrees are searched.
+        /// Each side is replaced when it matches and searched recursively when it does not.
         /// </summary>
         public override void Replace(Func<Particle, bool> old, Func<Particle, Particle> replacement)
         {
@@ -58,14 +57,18 @@ namespace BrainBuilder.Common.Data
                 Left = replacement(Left);
                 OnModified(this);
             }
-            else if (old(Right))
+            else
+            {
+                Left.Replace(old, replacement);
+            }
+
+            if (old(Right))
             {
                 Right = replacement(Right);
                 OnModified(this);
-            } else
+            }
+            else
             {
-                // Recursion only happens when neither direct child matched.
-                Left.Replace(old, replacement);
                 Right.Replace(old, replacement);
             }
 

@@ -78,9 +78,8 @@ namespace BrainBuilder.Common.Data
 
         public override int GetHashCode()
         {
-            // Hashes the list reference, so two equal conjunctions usually get different hash
-            // codes.
-            return (_particles != null ? _particles.GetHashCode() : 0);
+            // Combines the particles' hashes in order, so equal conjunctions hash alike.
+            return _particles.Aggregate(0, (current, p) => (current * 397) ^ p.GetHashCode());
         }
     }
 }

@@ -45,7 +45,8 @@ namespace BrainBuilder.Common.Data
         }
 
         /// <summary>
-        /// Value is checked before TargetType; when one matches directly, the other is not visited.
+        /// Value is checked before TargetType; each is replaced when it matches and searched
+        /// recursively when it does not.
         /// </summary>
         public override void Replace(Func<Particle, bool> old, Func<Particle, Particle> replacement)
         {
@@ -54,15 +55,18 @@ namespace BrainBuilder.Common.Data
                 Value = replacement(Value);
                 OnModified(this);
             }
-            else if (old(TargetType))
+            else
+            {
+                Value.Replace(old, replacement);
+            }
+
+            if (old(TargetType))
             {
                 TargetType = replacement(TargetType);
                 OnModified(this);
             }
             else
             {
-                // Recursion into both children only when neither matched directly.
-                Value.Replace(old, replacement);
                 TargetType.Replace(old, replacement);
             }
 

@@ -101,8 +101,8 @@ namespace BrainBuilder.Common.Data
 
         public override int GetHashCode()
         {
-            // Uses the list reference, so equal implications usually hash differently.
-            return (_conjunctions != null ? _conjunctions.GetHashCode() : 0);
+            // Combines the conjunctions' hashes in order, so equal implications hash alike.
+            return _conjunctions.Aggregate(0, (current, c) => (current * 397) ^ c.GetHashCode());
         }
     }
 }

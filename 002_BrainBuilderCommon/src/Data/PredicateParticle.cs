@@ -42,11 +42,11 @@ namespace BrainBuilder.Common.Data
 
 		public override void Replace(Func<Particle, bool> old, Func<Particle, Particle> replacement)
 		{
-			// Only the first matching side is replaced, checked Left first. When neither side
-			// matches, both subtrees are searched recursively.
+			// Each side is replaced when it matches and searched recursively when it does not.
 			if (old(Left)) { Left = replacement(Left); OnModified(this); }
-			else if (old(Right)) { Right = replacement(Right); OnModified(this); }
-			else { Left.Replace(old, replacement); Right.Replace(old, replacement); }
+			else Left.Replace(old, replacement);
+			if (old(Right)) { Right = replacement(Right); OnModified(this); }
+			else Right.Replace(old, replacement);
 			PostReplace();
 		}
 

@@ -47,14 +47,14 @@ namespace BrainBuilder.Common.Data
 
 		protected override bool OwnStructureEquals(Particle other)
 		{
-			// Uses full Equals for the operand, so layout counts too. The operand is also compared
-			// again as a child in StructureEquals.
-			return Operand.Equals(other.AsUnaryMinus.Operand);
+			// Compares the operand by structure only, so layout does not count. The operand is also
+			// compared again as a child in StructureEquals.
+			return Operand.StructureEquals(other.AsUnaryMinus.Operand);
 		}
 
 		protected override int GetOwnStructureHashCode()
 		{
-			return (Operand != null ? Operand.GetHashCode()*397 : 0);
+			return (Operand != null ? Operand.GetStructureHashCode()*397 : 0);
 		}
 	}
 }

@@ -68,9 +68,9 @@ namespace BrainBuilder.Common.Visitors
     {
       var tokens = new List<LayoutToken>();
       
-      // A child is bracketed only when its operation sits earlier in the precedence list than the
-      // parent's; equal precedence is never bracketed, so "a - (b - c)" is shown as "a - b - c".
-      if(p.Left.Kind == ParticleKind.BinaryOperation && NeedsParentheses(p, p.Left.AsBinaryOperation))
+      // A child is bracketed when its operation sits earlier in the precedence list than the
+      // parent's; a right child also when both are of one level, so "a - (b - c)" keeps them.
+      if(p.Left.Kind == ParticleKind.BinaryOperation && NeedsParentheses(p, p.Left.AsBinaryOperation, false))
       {
         tokens.AddRange(new LayoutToken[] { "(", Subtoken(p.Left), ")" });
       }
@@ -83,7 +83,7 @@ namespace BrainBuilder.Common.Visitors
       // padding.
       tokens.Add(BinaryOperationLabels[p.Operation]);
       
-      if(p.Right.Kind == ParticleKind.BinaryOperation && NeedsParentheses(p, p.Right.AsBinaryOperation))
+      if(p.Right.Kind == ParticleKind.BinaryOperation && NeedsParentheses(p, p.Right.AsBinaryOperation, true))
       {
         tokens.AddRange(new LayoutToken[] { "(", Subtoken(p.Right), ")" });
       }
@@ -262,12 +262,15 @@ namespace BrainBuilder.Common.Visitors
       return new LayoutToken(p, p.Accept(this));
     }
 
-    protected static bool NeedsParentheses(BinaryOperationParticle parent, BinaryOperationParticle child)
+    protected static bool NeedsParentheses(BinaryOperationParticle parent, BinaryOperationParticle child, bool right)
     {
       // Compares positions in BinaryOperationPrecedence, e.g. Addition (0) under Multiplication
-      // (2) gives 2 > 0, so "(a + b) * c" keeps its brackets. An operation missing from the list
-      // has index -1 and is never bracketed as a child.
-      return BinaryOperationPrecedence.IndexOf(parent.Operation) > BinaryOperationPrecedence.IndexOf(child.Operation);
+      // (2) gives 2 > 0, so "(a + b) * c" keeps its brackets. Operations group from the left, so a
+      // right child of the same level (additive below 2, multiplicative from 2) is bracketed too,
+      // e.g. "a * (b % c)".
+      var parentRank = BinaryOperationPrecedence.IndexOf(parent.Operation);
+      var childRank = BinaryOperationPrecedence.IndexOf(child.Operation);
+      return parentRank > childRank || right && (parentRank < 2) == (childRank < 2);
     }
   }
 }
