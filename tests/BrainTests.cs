@@ -63,9 +63,10 @@ namespace Tests
             var player = Player();
             var second = ScriptableObject.CreateInstance<BrainData>();
             second.name = "Second";
-            second.Implications = new[] { player.Implications.Single(r => r.Contains("\"mouse down\"")).Replace("OnMouseDown", "Start").Replace("mouse down", "second data") };
+            var mouseDown = player.Implications.Single(r => r.Contains("\"mouse down\""));
+            second.Implications = new[] { mouseDown.Replace("OnMouseDown", "Start").Replace("mouse down", "second data"), mouseDown.Replace("OnMouseDown", "OnEnable").Replace("mouse down", "enabled") };
             Start(player, second);
-            Assert.Equal(new[] { "Warning: Slot target is not set", "hello hero", "second data" }, Log);
+            Assert.Equal(new[] { "Warning: Slot target is not set", "enabled", "hello hero", "second data" }, Log);
         }
 
         [Fact]

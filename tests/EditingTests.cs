@@ -206,7 +206,7 @@ namespace Tests
             stored = stored.Substring(0, first) + "\"Nobody\"" + stored.Substring(first + "\"Player\"".Length);
 
             var particles = Materializer<MaterializerContext>.Materialize(stored, new MaterializerContext(player)).Particles.Cast<UnknownReferenceParticle>();
-            Assert.Equal(new[] { ReferenceKind.Prefab, ReferenceKind.Slot, ReferenceKind.Slot, ReferenceKind.Prefab, ReferenceKind.ValueDefinition }, particles.Select(p => p.ReferenceKind).ToArray());
+            Assert.Equal(new[] { ReferenceKind.Slot, ReferenceKind.Slot, ReferenceKind.Slot, ReferenceKind.Prefab, ReferenceKind.ValueDefinition }, particles.Select(p => p.ReferenceKind).ToArray());
             Assert.Equal("Unknown custom value(1)", particles.Last().FlattenedString());
         }
     }

@@ -132,6 +132,9 @@ namespace BrainBuilder.Unity
       if (_brain == null) return;
 
       _ri.CurrentTick = Time.time;
+      // The engine's first OnEnable comes before Start, when nothing is compiled yet, so its rules
+      // run here.
+      _brain.OnEnable(_ri, this.gameObject);
       _brain.Start(_ri, this.gameObject);
     }
 

@@ -73,8 +73,8 @@ public class BrainData : ScriptableObject, IBrainData
                 {
                     Implication implication = Materializer<MaterializerContext>.Materialize(str, new MaterializerContext(this));
                     implications.Add(implication);
-                    // OnRemove runs on every materialized rule right after it is added to the
-                    // list.
+                    // The rules are read-only copies: OnRemove drops their change subscriptions,
+                    // which nothing would release once the cache forgets them.
                     implication.OnRemove();
                 }
                 UnityMaterializerCache.Pop();

@@ -121,34 +121,38 @@ namespace BrainBuilder.Unity
 				LayoutManager.SetManager(new UnityLayoutManager());
 			}
 
-			// Push and Pop must stay paired. An exception thrown during conversion skips both
-			// OnRemove and Pop.
+			// Push and Pop must stay paired, also when conversion throws.
 			UnityMaterializerCache.Push();
 
 			List<IFormulaNode> fs = new List<IFormulaNode>();
-			FormulaNodeConverter c = CreateConverter(brain, args);
+			FormulaNodeConverter c = null;
+			try
+			{
+				c = CreateConverter(brain, args);
 
-
-			foreach (Implication i in c.Implications)
-            {
-				if (!ImplicationMatchesEvent(i, e, args, out var constants))
+				foreach (Implication i in c.Implications)
 				{
-					continue;
-				}
+					if (!ImplicationMatchesEvent(i, e, args, out var constants))
+					{
+						continue;
+					}
 
-				//create substitutions
-				c.ConstantSubstitutions = constants;
+					//create substitutions
+					c.ConstantSubstitutions = constants;
 
-				IFormulaNode f = c.ConvertImplication(i);
-				if (f != null)
-				{
-					fs.Add(f);
+					IFormulaNode f = c.ConvertImplication(i);
+					if (f != null)
+					{
+						fs.Add(f);
+					}
 				}
 			}
-
-			//dealocate formulas before exiting 
-			c.OnRemove();
-			UnityMaterializerCache.Pop();
+			finally
+			{
+				//dealocate formulas before exiting 
+				c?.OnRemove();
+				UnityMaterializerCache.Pop();
+			}
 
 			return new Problem(args, new SynoTor.Common.Data.Set[] { }, fs.ToArray());
 		}

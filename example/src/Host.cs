@@ -56,6 +56,7 @@ public class Host
         brain.RefreshSlotValues();
         Brains.Add(brain);
         brain.Awake();
+        brain.OnEnable();
         brain.Start();
         return brain;
     }

@@ -161,9 +161,9 @@ namespace BrainBuilder.Unity.Model
 		
 		private void AddParamsToName()
 		{
-			// A '%' means the parameters have already been added, which keeps this from running
-			// twice.
-			if (ArgTypes.Length == 0 || _name.IndexOf('%') != -1) {
+			// A "%1" means the parameters have already been added, which keeps this from running
+			// twice; the materializer tells stored names apart the same way.
+			if (ArgTypes.Length == 0 || _name.IndexOf("%1") != -1) {
 				return;
 			}
 			

@@ -98,8 +98,9 @@ namespace BrainBuilder.Unity.Model
 
     void AddParamsToName ()
     {
-      // A name that already holds any percent sign is treated as parameterised and is left alone.
-      if (ArgTypes.Length == 0 || _name.IndexOf('%') != -1) {
+      // A name that already holds "%1" is treated as parameterised and is left alone, as the
+      // materializer does.
+      if (ArgTypes.Length == 0 || _name.IndexOf("%1") != -1) {
         return;
       }
       var argNames = string.Join(",",Enumerable.Range(1,ArgTypes.Length).Select( (int i) => "%" + i).ToArray());

@@ -59,9 +59,7 @@ namespace BrainBuilder.Unity.Storage
               {
                 var brainData = GetBrainData(props,context);
                 if (brainData == null) {
-                  // This records the Prefab kind even though the particle is a slot reference,
-                  // unlike the ExternalSlotMacroParticle case below.
-                  return CreateUnknownReference<MaterializerContext>(ReferenceKind.Prefab, props, context);
+                  return CreateUnknownReference<MaterializerContext>(ReferenceKind.Slot, props, context);
                 }
                 var slot = brainData.SlotWithName((string)props["SlotName"]);
                 if (slot == null) {

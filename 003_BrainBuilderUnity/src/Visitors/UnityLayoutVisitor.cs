@@ -81,8 +81,8 @@ namespace BrainBuilder.Unity.Visitors {
                     buffer = string.Empty;
                 }
                 if (!argMode && formatString[i] == '%') {
-                    // A '%' as the last character indexes past the end and throws.
-                    if (formatString[i+1] == '%') {
+                    // A '%' as the last character is shown as it is.
+                    if (i + 1 == formatString.Length || formatString[i+1] == '%') {
                         buffer += '%';
                         i++;
                     } else {
