@@ -88,7 +88,7 @@ namespace Tests
             Assert.Equal("this.GetComponent<Brain>", new NativeFunctionParticle(typeof(GameObject).GetMethod("GetComponent"), new[] { This, new TypeParticle(typeof(Brain)) }).FlattenedString());
             var sure = new Prefab { Name = "100%% sure of %1 and %2!", ArgTypes = new[] { typeof(int), typeof(int) } };
             Assert.Equal("100% sure of 1 and 2!", new PrefabMacroParticle(_player, sure, new[] { Int(1), Int(2) }).FlattenedString());
-            Assert.Equal("Boost 50%", new PrefabMacroParticle(_player, new Prefab { Name = "Boost 50%", ArgTypes = new Type[0] }, new Particle[0]).FlattenedString());
+            Assert.Equal("Boost 50% or 60%", new PrefabMacroParticle(_player, new Prefab { Name = "Boost 50% or 60%", ArgTypes = new Type[0] }, new Particle[0]).FlattenedString());
         }
 
         [Fact]

@@ -81,10 +81,11 @@ namespace BrainBuilder.Unity.Visitors {
                     buffer = string.Empty;
                 }
                 if (!argMode && formatString[i] == '%') {
-                    // A '%' as the last character is shown as it is.
-                    if (i + 1 == formatString.Length || formatString[i+1] == '%') {
+                    // A '%' that starts no argument number, as the last character or before other
+                    // text, is shown as it is.
+                    if (i + 1 == formatString.Length || !char.IsNumber(formatString[i+1])) {
                         buffer += '%';
-                        i++;
+                        if (i + 1 < formatString.Length && formatString[i+1] == '%') i++;
                     } else {
                         // Text before the marker is added even when empty, so "%1 x" starts with
                         // an empty token.
