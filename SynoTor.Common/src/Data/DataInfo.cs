@@ -42,8 +42,8 @@ namespace SynoTor.Common.Data {
 		public static bool IsTimepointNow(ITermNode term, QuantifierFrame frame) {
 			if (term.NodeType != TermNodeType.Variable) return false;
 
-			VariableTermNode vtterm = (VariableTermNode)term;
-			return frame.LookupInfo(vtterm).Kind == VariableTypeKind.Timepoint && frame.LookupFrame(vtterm).HasKnownTimepoints;
+			VariableTermNode variable = (VariableTermNode)term;
+			return frame.LookupInfo(variable).Kind == VariableTypeKind.Timepoint && frame.LookupFrame(variable).HasKnownTimepoints;
 		}
 
 		/// <summary>
@@ -193,18 +193,18 @@ namespace SynoTor.Common.Data {
 					// A field takes only its receiver, so any index yields the declaring type.
 					return member.DeclaringType;
 				case MemberTypes.Property:
-					MethodInfo m = ((PropertyInfo)member).GetGetMethod();
-					if (m.IsStatic) {
-						return m.GetParameters()[index].ParameterType;
+					MethodInfo getter = ((PropertyInfo)member).GetGetMethod();
+					if (getter.IsStatic) {
+						return getter.GetParameters()[index].ParameterType;
 					} else {
-						return (index == 0) ? member.DeclaringType : m.GetParameters()[index - 1].ParameterType;
+						return (index == 0) ? member.DeclaringType : getter.GetParameters()[index - 1].ParameterType;
 					}
 				case MemberTypes.Method:
-					MethodInfo m2 = (MethodInfo)member;
-					if (m2.IsStatic) {
-						return m2.GetParameters()[index].ParameterType;
+					MethodInfo method = (MethodInfo)member;
+					if (method.IsStatic) {
+						return method.GetParameters()[index].ParameterType;
 					} else {
-						return (index == 0) ? member.DeclaringType : m2.GetParameters()[index - 1].ParameterType;
+						return (index == 0) ? member.DeclaringType : method.GetParameters()[index - 1].ParameterType;
 					}
 				default:
 					throw new InvalidDataException("Unsupported member type");
