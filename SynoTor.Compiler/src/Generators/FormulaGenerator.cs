@@ -113,7 +113,7 @@ namespace SynoTor.Compiler.Generators
                     VariableTermNode var = TE.GetUnknownTimepointTerm (formula.Timepoint, frame);
                     info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var));
                 } else {
-                    info.Generator.Emit (OpCodes.Ldarg, 1);
+                    info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
                     info.Generator.Emit (OpCodes.Ldfld, typeof(RuntimeInfo).GetField ("EventQueue"));
                 }
 
@@ -201,7 +201,7 @@ namespace SynoTor.Compiler.Generators
                 VariableTermNode var = TE.GetUnknownTimepointTerm (formula.StartTime, frame);
                 info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var)); // stack is { queue }
             } else {
-                info.Generator.Emit (OpCodes.Ldarg, 1);
+                info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
                 info.Generator.Emit (OpCodes.Ldfld, typeof(RuntimeInfo).GetField ("EventQueue")); // stack is { queue }
             }
 
@@ -297,7 +297,7 @@ namespace SynoTor.Compiler.Generators
                     VariableTermNode var = TE.GetUnknownTimepointTerm (formula.Timepoint, frame);
                     info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var));
                 } else {
-                    info.Generator.Emit (OpCodes.Ldarg, 1);
+                    info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
                     info.Generator.Emit (OpCodes.Ldfld, typeof(RuntimeInfo).GetField ("EventQueue"));
                 }
 
@@ -364,7 +364,7 @@ namespace SynoTor.Compiler.Generators
                     VariableTermNode var = TE.GetUnknownTimepointTerm (formula.Timepoint, frame);
                     info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var));
                 } else {
-                    info.Generator.Emit (OpCodes.Ldarg, 1);
+                    info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
                     info.Generator.Emit (OpCodes.Ldfld, typeof(RuntimeInfo).GetField ("EventQueue"));
                 }
 
@@ -675,9 +675,9 @@ namespace SynoTor.Compiler.Generators
                 // The set is found by its position in the problem's set list, and the runtime Sets
                 // array is expected to share that order.
                 int setPosition = Array.IndexOf (info.Problem.Sets, formula.Variables [start].Set);
-                info.Generator.Emit (OpCodes.Ldarg, 1);
+                info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
                 info.Generator.Emit (OpCodes.Ldfld, typeof(RuntimeInfo).GetField ("Environment"));
-                info.Generator.Emit (OpCodes.Ldarg, 1);
+                info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
                 info.Generator.Emit (OpCodes.Ldfld, typeof(RuntimeInfo).GetField ("Sets"));
                 info.Generator.Emit (OpCodes.Ldc_I4, setPosition);
                 info.Generator.Emit (OpCodes.Ldelem, typeof(Set));

@@ -129,7 +129,7 @@ namespace SynoTor.Compiler.Generators
 			{
 				case VariableTypeKind.Timepoint:
 				{
-					info.Generator.Emit(OpCodes.Ldarg, 1);
+					info.Generator.Emit(OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
 					info.Generator.Emit(OpCodes.Call, typeof(RuntimeInfo).GetProperty("CurrentTick").GetGetMethod());
 					break;
 				}
@@ -165,10 +165,10 @@ namespace SynoTor.Compiler.Generators
 			// emitted Ldelem would then fail at run time rather than here.
 			var constantsArrayIndex = Array.IndexOf(info.Problem.Constants, term.Constant);
 			
-			info.Generator.Emit(OpCodes.Ldarg, 1);
+			info.Generator.Emit(OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
 			info.Generator.Emit(OpCodes.Ldfld, typeof(RuntimeInfo).GetField("ConstantEvaluator"));
 			
-			info.Generator.Emit(OpCodes.Ldarg, 1);
+			info.Generator.Emit(OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
 			info.Generator.Emit(OpCodes.Ldfld, typeof(RuntimeInfo).GetField("Constants"));
 			info.Generator.Emit(OpCodes.Ldc_I4, constantsArrayIndex);
 			info.Generator.Emit(OpCodes.Ldelem, typeof(Constant));
@@ -715,7 +715,7 @@ namespace SynoTor.Compiler.Generators
 			// The value is duplicated because the first comparison consumes one copy and the
 			// second one needs the other.
 			info.Generator.Emit(OpCodes.Dup);
-			info.Generator.Emit(OpCodes.Ldarg, 1);
+			info.Generator.Emit(OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
 			info.Generator.Emit(OpCodes.Call, typeof(RuntimeInfo).GetProperty("LastTick").GetGetMethod());
 			
 			info.Generator.Emit(OpCodes.Cgt);
@@ -728,7 +728,7 @@ namespace SynoTor.Compiler.Generators
 			info.Generator.Emit(OpCodes.Br, endLabel);
 			
 			info.Generator.MarkLabel(nextLabel);
-			info.Generator.Emit(OpCodes.Ldarg, 1);
+			info.Generator.Emit(OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
 			info.Generator.Emit(OpCodes.Call, typeof(RuntimeInfo).GetProperty("CurrentTick").GetGetMethod());
 			
 			// t <= current is emitted as !(t > current).
