@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using SynoTor.Common;
 using SynoTor.Common.Data;
-using TE = SynoTor.Common.Data.DataInfo;
 
 namespace SynoTor.Compiler.Generators
 {
@@ -75,12 +74,12 @@ namespace SynoTor.Compiler.Generators
             // There are three timepoint cases. A numeric constant is compared with the current
             // time and run inline. A now-bound timepoint runs inline unconditionally. Anything
             // else is queued as an event.
-            if (TE.IsNumericConstant(formula.Timepoint)) {
+            if (DataInfo.IsNumericConstant(formula.Timepoint)) {
                 Label trueLabel = info.Generator.DefineLabel ();
 
                 // if #t == Time goto trueLabel:
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Timepoint, frame), info);
+                TermGenerator.GenerateTimepointEquality (DataInfo.TypeOfTerm (formula.Timepoint, frame), info);
                 // When the timepoint is not the current time, this jumps past the action straight
                 // to pushing true, so a mismatched time still counts as satisfied.
                 info.Generator.Emit (OpCodes.Brfalse, trueLabel);
@@ -89,17 +88,17 @@ namespace SynoTor.Compiler.Generators
                 TermGenerator.Generate (formula.Action, info, frame, false, false);
                 // The formula must leave exactly one bool, so any return value of the action is
                 // dropped.
-                if (TE.TypeOfTerm(formula.Action, frame) != typeof(void)) {
+                if (DataInfo.TypeOfTerm(formula.Action, frame) != typeof(void)) {
                     info.Generator.Emit (OpCodes.Pop);
                 }
 
                 // trueLabel:
                 info.Generator.MarkLabel (trueLabel);
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
-            } else if (TE.IsTimepointNow(formula.Timepoint, frame)) {
+            } else if (DataInfo.IsTimepointNow(formula.Timepoint, frame)) {
                 // timepoint is directly on the stack, generate call to the function with no further event queuing required.
                 TermGenerator.Generate (formula.Action, info, frame, false, false);
-                if (TE.TypeOfTerm(formula.Action, frame) != typeof(void)) {
+                if (DataInfo.TypeOfTerm(formula.Action, frame) != typeof(void)) {
                     info.Generator.Emit (OpCodes.Pop);
                 }
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
@@ -109,8 +108,8 @@ namespace SynoTor.Compiler.Generators
                 // An unknown timepoint has an owner local, an Event created by an earlier
                 // durational action. Registering on that event makes the action depend on it
                 // rather than on the global queue.
-                if (TE.IsTimepointUnknown(formula.Timepoint, frame)) {
-                    VariableTermNode var = TE.GetUnknownTimepointTerm (formula.Timepoint, frame);
+                if (DataInfo.IsTimepointUnknown(formula.Timepoint, frame)) {
+                    VariableTermNode var = DataInfo.GetUnknownTimepointTerm (formula.Timepoint, frame);
                     info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var));
                 } else {
                     info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
@@ -120,15 +119,15 @@ namespace SynoTor.Compiler.Generators
                 // determine the timepoint for the new event.
 
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
                 // The duplicated timepoint becomes both the start and the end of an instantaneous
                 // event. Stack order must match Event(float start, float end, bool, IEnumerator).
                 info.Generator.Emit (OpCodes.Dup);
                 info.Generator.Emit (OpCodes.Ldc_I4_0);
                 for (int i = 0; i < action.Args.Length; i++) {
                     TermGenerator.Generate (action.Args [i], info, frame, false, false);
-                    TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
-                    TermGenerator.GenerateBoxing (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
+                    TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (action.Args [i], frame), DataInfo.TypeOfArgument (action.Member, i), info);
+                    TermGenerator.GenerateBoxing (DataInfo.TypeOfTerm (action.Args [i], frame), DataInfo.TypeOfArgument (action.Member, i), info);
                 }
                 // The action is not called here. Its arguments are evaluated now and wrapped in an
                 // enumerator that the event runs later.
@@ -145,7 +144,7 @@ namespace SynoTor.Compiler.Generators
 
                 // This branch must match the receiver loaded above. An Event owner takes
                 // RegisterDependentEvent and the queue takes AddEvent.
-                if (TE.IsTimepointUnknown(formula.Timepoint, frame)) {
+                if (DataInfo.IsTimepointUnknown(formula.Timepoint, frame)) {
                     info.Generator.Emit (OpCodes.Callvirt, typeof(Event).GetMethod ("RegisterDependentEvent"));
                 } else {
                     info.Generator.Emit (OpCodes.Call, typeof(EventQueue).GetMethod ("AddEvent"));
@@ -162,14 +161,14 @@ namespace SynoTor.Compiler.Generators
         /// </summary>
         private static void GenerateDurationalActionOccurrence(DurationalActionOccurrenceFormulaNode formula, CompilerInfo info, CompilerFrame frame)
         {
-            if (TE.IsNumericConstant(formula.StartTime)) {
+            if (DataInfo.IsNumericConstant(formula.StartTime)) {
                 // if the start time is known, we can simply aggregate the checks with a comparison to the current time, saving calling codegen twice.
 
                 Label startTimeNot = info.Generator.DefineLabel ();
                 LocalBuilder start = info.Generator.DeclareLocal (typeof(float));
 
                 TermGenerator.Generate (formula.StartTime, info, frame, false, false);
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.StartTime, frame), typeof(float), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.StartTime, frame), typeof(float), info);
                 // The start value is kept in a local so the enqueuement can reuse it without
                 // generating the term a second time.
                 info.Generator.Emit (OpCodes.Dup); // stack is { start, start }
@@ -197,8 +196,8 @@ namespace SynoTor.Compiler.Generators
 
             // establish which queue to enqueue the event on.
 
-            if (TE.IsTimepointUnknown(formula.StartTime, frame)) {
-                VariableTermNode var = TE.GetUnknownTimepointTerm (formula.StartTime, frame);
+            if (DataInfo.IsTimepointUnknown(formula.StartTime, frame)) {
+                VariableTermNode var = DataInfo.GetUnknownTimepointTerm (formula.StartTime, frame);
                 info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var)); // stack is { queue }
             } else {
                 info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
@@ -211,18 +210,18 @@ namespace SynoTor.Compiler.Generators
                 info.Generator.Emit (OpCodes.Ldloc, start); // stack is { queue, start }
             } else {
                 TermGenerator.Generate (formula.StartTime, info, frame, false, false); // stack is { queue, start }
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.StartTime, frame), typeof(float), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.StartTime, frame), typeof(float), info);
             }
 
             // compute the end timepoint for the event.
 
-            if (TE.IsTimepointUnknown(formula.EndTime, frame) && frame.LookupTimepointOwner(TE.GetUnknownTimepointTerm(formula.EndTime, frame)) == null) {
+            if (DataInfo.IsTimepointUnknown(formula.EndTime, frame) && frame.LookupTimepointOwner(DataInfo.GetUnknownTimepointTerm(formula.EndTime, frame)) == null) {
                 // we must handle the case where durationals are allowed to have their end time as an unknown term that is not owned by a constraint.
 
                 info.Generator.Emit (OpCodes.Ldc_R4, -1.0f); // stack is { queue, start, end }
             } else {
                 TermGenerator.Generate (formula.EndTime, info, frame, false, false); // stack is { queue, start, end }
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.EndTime, frame), typeof(float), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.EndTime, frame), typeof(float), info);
             }
 
             // The bool constructor argument is always false here and in every other event built in
@@ -235,8 +234,8 @@ namespace SynoTor.Compiler.Generators
             } else if (action.Member.MemberType == MemberTypes.Method) {
                 for (int i = 0; i < action.Args.Length; i++) {
                     TermGenerator.Generate (action.Args [i], info, frame, false, false);
-                    TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
-                    TermGenerator.GenerateBoxing (TE.TypeOfTerm (action.Args [i], frame), TE.TypeOfArgument (action.Member, i), info);
+                    TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (action.Args [i], frame), DataInfo.TypeOfArgument (action.Member, i), info);
+                    TermGenerator.GenerateBoxing (DataInfo.TypeOfTerm (action.Args [i], frame), DataInfo.TypeOfArgument (action.Member, i), info);
                 }
 
                 EnumeratorGenerator.GenerateMethodCallEnumerator ((MethodInfo) action.Member, info);
@@ -257,15 +256,15 @@ namespace SynoTor.Compiler.Generators
             // owner of that timepoint variable. Later formulas in this frame that use the same
             // timepoint then attach to this event as dependents. The Dup keeps the event on the
             // stack for the enqueue call below.
-            if (TE.IsTimepointUnknown(formula.EndTime, frame)) {
-                VariableTermNode term = TE.GetUnknownTimepointTerm (formula.EndTime, frame);
+            if (DataInfo.IsTimepointUnknown(formula.EndTime, frame)) {
+                VariableTermNode term = DataInfo.GetUnknownTimepointTerm (formula.EndTime, frame);
                 LocalBuilder evtVar = info.Generator.DeclareLocal (typeof(Event));
                 info.Generator.Emit (OpCodes.Dup);
                 info.Generator.Emit (OpCodes.Stloc, evtVar);
                 frame.SetTimepointOwner (term, evtVar);
             }
 
-            if (TE.IsTimepointUnknown(formula.StartTime, frame)) {
+            if (DataInfo.IsTimepointUnknown(formula.StartTime, frame)) {
                 info.Generator.Emit (OpCodes.Callvirt, typeof(Event).GetMethod ("RegisterDependentEvent"));
             } else {
                 info.Generator.Emit (OpCodes.Call, typeof(EventQueue).GetMethod ("AddEvent"));
@@ -274,12 +273,12 @@ namespace SynoTor.Compiler.Generators
 
         private static void GenerateAssignment (AssignmentFormulaNode formula, CompilerInfo info, CompilerFrame frame)
         {
-            if (TE.IsNumericConstant(formula.Timepoint)) {
+            if (DataInfo.IsNumericConstant(formula.Timepoint)) {
                 Label trueLabel = info.Generator.DefineLabel ();
 
                 // if #t == Time goto trueLabel:
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Timepoint, frame), info);
+                TermGenerator.GenerateTimepointEquality (DataInfo.TypeOfTerm (formula.Timepoint, frame), info);
                 info.Generator.Emit (OpCodes.Brfalse, trueLabel);
 
                 // generate the assignment, return true irrespective.
@@ -288,13 +287,13 @@ namespace SynoTor.Compiler.Generators
                 // trueLabel:
                 info.Generator.MarkLabel (trueLabel);
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
-            } else if (TE.IsTimepointNow(formula.Timepoint, frame)) {
+            } else if (DataInfo.IsTimepointNow(formula.Timepoint, frame)) {
                 // timepoint is directly on the stack, generate the assignment inline with no further event queuing required.
                 GeneratePerformAssignment (formula, info, frame);
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
             } else {
-                if (TE.IsTimepointUnknown(formula.Timepoint, frame)) {
-                    VariableTermNode var = TE.GetUnknownTimepointTerm (formula.Timepoint, frame);
+                if (DataInfo.IsTimepointUnknown(formula.Timepoint, frame)) {
+                    VariableTermNode var = DataInfo.GetUnknownTimepointTerm (formula.Timepoint, frame);
                     info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var));
                 } else {
                     info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
@@ -305,7 +304,7 @@ namespace SynoTor.Compiler.Generators
                 // and the enumerator captures the optional target instance and the value at this
                 // moment.
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
                 info.Generator.Emit (OpCodes.Dup);
                 info.Generator.Emit (OpCodes.Ldc_I4_0);
                 
@@ -316,8 +315,8 @@ namespace SynoTor.Compiler.Generators
                 }
 
                 TermGenerator.Generate (formula.Value, info, frame, false, false);
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Value, frame), TE.AssignmentTargetType (formula.Target), info);
-                TermGenerator.GenerateBoxing (TE.TypeOfTerm (formula.Value, frame), TE.AssignmentTargetType (formula.Target), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.Value, frame), DataInfo.AssignmentTargetType (formula.Target), info);
+                TermGenerator.GenerateBoxing (DataInfo.TypeOfTerm (formula.Value, frame), DataInfo.AssignmentTargetType (formula.Target), info);
                 // The assignment enumerator receives the instance (if any) and the value already
                 // pushed, in that order.
                 EnumeratorGenerator.GenerateAssignmentEnumerator (formula.Target, info);
@@ -329,7 +328,7 @@ namespace SynoTor.Compiler.Generators
                     throw new InvalidDataException ("No suitable event constructor");
                 }
 
-                if (TE.IsTimepointUnknown(formula.Timepoint, frame)) {
+                if (DataInfo.IsTimepointUnknown(formula.Timepoint, frame)) {
                     info.Generator.Emit (OpCodes.Callvirt, typeof(Event).GetMethod ("RegisterDependentEvent"));
                 } else {
                     info.Generator.Emit (OpCodes.Call, typeof(EventQueue).GetMethod ("AddEvent"));
@@ -341,12 +340,12 @@ namespace SynoTor.Compiler.Generators
 
         private static void GenerateArrayAssignment (ArrayAssignmentFormulaNode formula, CompilerInfo info, CompilerFrame frame)
         {
-            if (TE.IsNumericConstant(formula.Timepoint)) {
+            if (DataInfo.IsNumericConstant(formula.Timepoint)) {
                 Label trueLabel = info.Generator.DefineLabel ();
 
                 // if #t == Time goto trueLabel:
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Timepoint, frame), info);
+                TermGenerator.GenerateTimepointEquality (DataInfo.TypeOfTerm (formula.Timepoint, frame), info);
                 info.Generator.Emit (OpCodes.Brfalse, trueLabel);
 
                 // generate the assignment, return true irrespective.
@@ -355,13 +354,13 @@ namespace SynoTor.Compiler.Generators
                 // trueLabel:
                 info.Generator.MarkLabel (trueLabel);
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
-            } else if (TE.IsTimepointNow(formula.Timepoint, frame)) {
+            } else if (DataInfo.IsTimepointNow(formula.Timepoint, frame)) {
                 // timepoint is directly on the stack, generate the assignment inline with no further event queuing required.
                 GeneratePerformArrayAssignment (formula, info, frame);
                 info.Generator.Emit (OpCodes.Ldc_I4_1);
             } else {
-                if (TE.IsTimepointUnknown(formula.Timepoint, frame)) {
-                    VariableTermNode var = TE.GetUnknownTimepointTerm (formula.Timepoint, frame);
+                if (DataInfo.IsTimepointUnknown(formula.Timepoint, frame)) {
+                    VariableTermNode var = DataInfo.GetUnknownTimepointTerm (formula.Timepoint, frame);
                     info.Generator.Emit (OpCodes.Ldloc, frame.LookupTimepointOwner (var));
                 } else {
                     info.Generator.Emit (OpCodes.Ldarg, CompilerInfo.RuntimeInfoArgIndex);
@@ -369,16 +368,16 @@ namespace SynoTor.Compiler.Generators
                 }
 
                 TermGenerator.Generate (formula.Timepoint, info, frame, false, false);
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.Timepoint, frame), typeof(float), info);
                 info.Generator.Emit (OpCodes.Dup);
                 info.Generator.Emit (OpCodes.Ldc_I4_0);
                 TermGenerator.Generate (formula.Target, info, frame, false, false);
                 TermGenerator.Generate (formula.Index, info, frame, false, false);
                 TermGenerator.Generate (formula.Value, info, frame, false, false);
-                TermGenerator.GenerateNumericPromotion (TE.TypeOfTerm (formula.Value, frame), TE.TypeOfTerm (formula.Target, frame).GetElementType (), info);
-                TermGenerator.GenerateBoxing (TE.TypeOfTerm (formula.Value, frame), TE.TypeOfTerm (formula.Target, frame).GetElementType (), info);
+                TermGenerator.GenerateNumericPromotion (DataInfo.TypeOfTerm (formula.Value, frame), DataInfo.TypeOfTerm (formula.Target, frame).GetElementType (), info);
+                TermGenerator.GenerateBoxing (DataInfo.TypeOfTerm (formula.Value, frame), DataInfo.TypeOfTerm (formula.Target, frame).GetElementType (), info);
                 // Array, index and value are evaluated now. The store happens when the event runs.
-                EnumeratorGenerator.GenerateArrayAssignmentEnumerator (TE.TypeOfTerm(formula.Target, frame), info);
+                EnumeratorGenerator.GenerateArrayAssignmentEnumerator (DataInfo.TypeOfTerm(formula.Target, frame), info);
 
                 ConstructorInfo ctor = typeof(Event).GetConstructor (new Type[] {typeof(float), typeof(float), typeof(bool), typeof(IEnumerator)});
                 if (ctor != null) {
@@ -387,7 +386,7 @@ namespace SynoTor.Compiler.Generators
                     throw new InvalidDataException ("No suitable event constructor");
                 }
 
-                if (TE.IsTimepointUnknown(formula.Timepoint, frame)) {
+                if (DataInfo.IsTimepointUnknown(formula.Timepoint, frame)) {
                     info.Generator.Emit (OpCodes.Callvirt, typeof(Event).GetMethod ("RegisterDependentEvent"));
                 } else {
                     info.Generator.Emit (OpCodes.Call, typeof(EventQueue).GetMethod ("AddEvent"));
@@ -406,8 +405,8 @@ namespace SynoTor.Compiler.Generators
 
             // determine which types we are dealing with.
 
-            Type target = TE.AssignmentTargetType(formula.Target);
-            Type value = TE.TypeOfTerm (formula.Value, frame);
+            Type target = DataInfo.AssignmentTargetType(formula.Target);
+            Type value = DataInfo.TypeOfTerm (formula.Value, frame);
 
             // target and value are on the stack, promote if we need to.
 
@@ -449,8 +448,8 @@ namespace SynoTor.Compiler.Generators
 
             // determine which types we are dealing with.
 
-            Type target = TE.TypeOfTerm (formula.Target, frame).GetElementType();
-            Type value = TE.TypeOfTerm (formula.Value, frame);
+            Type target = DataInfo.TypeOfTerm (formula.Target, frame).GetElementType();
+            Type value = DataInfo.TypeOfTerm (formula.Value, frame);
 
             // target and value are on the stack, promote if we need to.
             
@@ -549,12 +548,12 @@ namespace SynoTor.Compiler.Generators
         private static void GenerateConstraint (ConstraintFormulaNode formula, CompilerInfo info, CompilerFrame frame)
         {
             // if we're constraining a now-var to a non-now term, we can codegen it through a cheap equality comparison
-            if (TE.IsTimepointNow(formula.Left, frame) && !TE.IsTimepointNow(formula.Right, frame) && formula.Constraint == ConstraintKind.Equality) {
+            if (DataInfo.IsTimepointNow(formula.Left, frame) && !DataInfo.IsTimepointNow(formula.Right, frame) && formula.Constraint == ConstraintKind.Equality) {
                 TermGenerator.Generate (formula.Right, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Right, frame), info);
-            } else if (TE.IsTimepointNow(formula.Right, frame) && !TE.IsTimepointNow(formula.Left, frame) && formula.Constraint == ConstraintKind.Equality) {
+                TermGenerator.GenerateTimepointEquality (DataInfo.TypeOfTerm (formula.Right, frame), info);
+            } else if (DataInfo.IsTimepointNow(formula.Right, frame) && !DataInfo.IsTimepointNow(formula.Left, frame) && formula.Constraint == ConstraintKind.Equality) {
                 TermGenerator.Generate (formula.Left, info, frame, false, false);
-                TermGenerator.GenerateTimepointEquality (TE.TypeOfTerm (formula.Left, frame), info);
+                TermGenerator.GenerateTimepointEquality (DataInfo.TypeOfTerm (formula.Left, frame), info);
             } else if (GenerateLocalAssignment (formula.Left, formula.Right, info, frame)) {
                 return;
             } else if (GenerateLocalAssignment (formula.Right, formula.Left, info, frame)) {
@@ -576,8 +575,8 @@ namespace SynoTor.Compiler.Generators
 
                 VariableTermNode var = (VariableTermNode) variable;
                 if (frame.LookupInfo (var).Kind == VariableTypeKind.MSILType && !frame.LookupIsBound (var)) {
-                    Type type = TE.TypeOfTerm (variable, frame);
-                    Type exprType = TE.TypeOfTerm (value, frame);
+                    Type type = DataInfo.TypeOfTerm (variable, frame);
+                    Type exprType = DataInfo.TypeOfTerm (value, frame);
                     // The variable is marked bound at compile time. A later constraint on the same
                     // variable is therefore compiled as a comparison, not as a second binding.
                     frame.SetIsBound (var);
