@@ -55,7 +55,7 @@ namespace SynoTor.Compiler
                                                    typeof(bool),
                                                    new[] { typeof(RuntimeInfo) }.Concat(constants.Select(c => c.Type)).ToArray());
             var generator = method.GetILGenerator();
-            var frameInfo = new CompilerInfo(problem, generator, _moduleBuilder, this, additionalArgs);
+            var info = new CompilerInfo(problem, generator, _moduleBuilder, this, additionalArgs);
 
             var abortLabel = generator.DefineLabel();
             // Reset for each method, so deferred checks never leak into another method.
@@ -64,7 +64,7 @@ namespace SynoTor.Compiler
             {
                 // Each formula leaves one bool on the stack, and it must be consumed before the
                 // next one runs.
-                FormulaGenerator.Generate(node, frameInfo, null, 0);
+                FormulaGenerator.Generate(node, info, null, 0);
                 if (_compileWithAbort)
                 {
                     generator.Emit(OpCodes.Ldc_I4_0);
@@ -127,8 +127,7 @@ namespace SynoTor.Compiler
 
         public Type CreateType()
         {
-            var result = _typeBuilder.CreateType();
-            return result;
+            return _typeBuilder.CreateType();
         }
 
         /// <summary>

@@ -288,12 +288,12 @@ namespace SynoTor.Compiler.Generators
 
         private static void GenerateResetStub(TypeBuilder type)
         {
-            var prop = type.DefineMethod("Reset",
+            var method = type.DefineMethod("Reset",
                                           MethodAttributes.Family |
                                           MethodAttributes.Virtual | MethodAttributes.FamANDAssem,
                                           typeof(void),
                                           new Type[0]);
-            var generator = prop.GetILGenerator();
+            var generator = method.GetILGenerator();
             generator.Emit(OpCodes.Ret);
         }
         #endregion Enumerator Implementation Generation

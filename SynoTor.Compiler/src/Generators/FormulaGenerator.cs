@@ -463,7 +463,7 @@ namespace SynoTor.Compiler.Generators
 
         private static void GenerateBinaryConnective (BinaryConnectiveFormulaNode formula, CompilerInfo info, CompilerFrame frame, int slot)
         {
-            Label gen = info.Generator.DefineLabel ();
+            Label shortCircuit = info.Generator.DefineLabel ();
             Label end = info.Generator.DefineLabel ();
 
             // And and Or short-circuit. The right side is never evaluated when the left decides
@@ -473,11 +473,11 @@ namespace SynoTor.Compiler.Generators
                     // lhs && rhs
                     Generate (formula.Left, info, frame, slot);
                     // A false left side jumps to push 0 without evaluating the right side.
-                    info.Generator.Emit (OpCodes.Brfalse, gen);
+                    info.Generator.Emit (OpCodes.Brfalse, shortCircuit);
                     Generate (formula.Right, info, frame, slot);
                     info.Generator.Emit (OpCodes.Br, end);
 
-                    info.Generator.MarkLabel (gen);
+                    info.Generator.MarkLabel (shortCircuit);
                     info.Generator.Emit (OpCodes.Ldc_I4_0);
                     info.Generator.MarkLabel (end);
                     break;
@@ -486,11 +486,11 @@ namespace SynoTor.Compiler.Generators
                     // lhs || rhs
                     Generate (formula.Left, info, frame, slot);
                     // A true left side jumps to push 1 without evaluating the right side.
-                    info.Generator.Emit (OpCodes.Brtrue, gen);
+                    info.Generator.Emit (OpCodes.Brtrue, shortCircuit);
                     Generate (formula.Right, info, frame, slot);
                     info.Generator.Emit (OpCodes.Br, end);
 
-                    info.Generator.MarkLabel (gen);
+                    info.Generator.MarkLabel (shortCircuit);
                     info.Generator.Emit (OpCodes.Ldc_I4_1);
                     info.Generator.MarkLabel (end);
                     break;
@@ -625,14 +625,14 @@ namespace SynoTor.Compiler.Generators
                 // loop pushes the opposite constant.
                 GenerateQuantifierFrom (formula, info, newFrame, 0, end, slot);
 
-                Label falseFinal = info.Generator.DefineLabel ();
+                Label done = info.Generator.DefineLabel ();
                 info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0);
-                info.Generator.Emit (OpCodes.Br, falseFinal);
+                info.Generator.Emit (OpCodes.Br, done);
 
                 info.Generator.MarkLabel (end);
                 info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Ldc_I4_0 : OpCodes.Ldc_I4_1);
 
-                info.Generator.MarkLabel (falseFinal);
+                info.Generator.MarkLabel (done);
             }
         }
 
@@ -655,10 +655,10 @@ namespace SynoTor.Compiler.Generators
                     info.Generator.Emit ((formula.Quantifier == QuantifierKind.Universal) ? OpCodes.Brfalse : OpCodes.Brtrue, abortLabel);
                 }
             } else {
-                VariableInfo info2 = frame.Variables [start];
+                VariableInfo variable = frame.Variables [start];
                 // Timepoint variables and variables with no set are not iterated. The recursion
                 // just moves to the next variable.
-                if (info2.Kind == VariableTypeKind.Timepoint || info2.Set == null) {
+                if (variable.Kind == VariableTypeKind.Timepoint || variable.Set == null) {
                     GenerateQuantifierFrom (formula, info, frame, start + 1, abortLabel, slot);
                     return;
                 }
