@@ -193,11 +193,11 @@ namespace SynoTor.Compiler.Generators
 				
 				if(termType != null)
 				{
-					var needCast = GenerateNumericPromotion(termType, argType, info);
+					var promoted = GenerateNumericPromotion(termType, argType, info);
 					
 					// A numeric widening already converted the value, so no cast is added; by-ref
 					// arguments are addresses and must never be cast.
-					if(!needCast && argType != termType && !termType.IsSubclassOf(argType) && !argType.IsByRef)
+					if(!promoted && argType != termType && !termType.IsSubclassOf(argType) && !argType.IsByRef)
 					{
 						info.Generator.Emit(OpCodes.Castclass, argType);
 					}
