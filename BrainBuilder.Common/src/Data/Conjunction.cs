@@ -9,7 +9,7 @@ namespace BrainBuilder.Common.Data
     public class Conjunction
     {
         public Implication Owner;
-        private bool _remove;
+        private bool _removed;
 
         private readonly List<Particle> _particles = new List<Particle>();
 
@@ -47,12 +47,12 @@ namespace BrainBuilder.Common.Data
         {
             // Guards against repeating removal, so each particle gets OnRemove at most once
             // through this conjunction.
-            if (_remove)
+            if (_removed)
             {
                 return;
             }
 
-            _remove = true;
+            _removed = true;
 
             foreach (var particle in _particles)
             {

@@ -55,7 +55,7 @@ namespace BrainBuilder.Common.Storage
 					return PostCreate(props, new PredicateParticle(
 						RecurseMaterialize(props["Left"], context),
 						RecurseMaterialize(props["Right"], context),
-						(PredicateKind)((int)((long)props["Predicate"]))));
+						(PredicateKind)(int)props["Predicate"]));
 				case ParticleKind.StringConstant:
 					return PostCreate(props,
 						new StringConstantParticle(((string)props["StringValue"])));

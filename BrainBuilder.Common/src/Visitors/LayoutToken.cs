@@ -67,8 +67,7 @@ namespace BrainBuilder.Common.Visitors
 				if (t._particle != null)
 					t._particle.Rect.Origin.X = x;
 
-				var dp = t.InternalReposition();
-				x += dp;
+				x += t.InternalReposition();
 			}
 
 			// Returns the total width, so a parent advances by the full extent of this subtree.

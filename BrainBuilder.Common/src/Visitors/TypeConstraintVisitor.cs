@@ -109,10 +109,10 @@ namespace BrainBuilder.Common.Visitors
 		{
 			// Open generic return types are fixed later through the generic-argument constraints
 			// below.
-			if (!((Particle)p).NativeType.IsGenericParameter)
+			if (!p.NativeType.IsGenericParameter)
 			{
 				var q = this.Constraints.ReferenceForParticle(this.GetSubstitution(p));
-				this.Constraints.AddConstraint(q, TypeConstraintKind.Equal, new TypeReference(((Particle)p).NativeType));
+				this.Constraints.AddConstraint(q, TypeConstraintKind.Equal, new TypeReference(p.NativeType));
 			}
 			if (p.Arguments.Length == 0)
 			{
