@@ -545,20 +545,11 @@ namespace BrainBuilder.Unity
 					break;
 
 				case ParticleKind.Constant:
-					String name = p.AsConstant.ConstantName;
-					if(name != null)
-                    {
-						if(new Dictionary<String, int> {
-							{"true", 0 },
-							{"false", 1 }
-						}.TryGetValue(name, out var i)){
-							switch (i)
-							{
-								case 0: return new TautologyFormulaNode();
-								case 1: return new ContradictionFormulaNode();
-							}
-						}
-                    }
+					switch (p.AsConstant.ConstantName)
+					{
+						case "true": return new TautologyFormulaNode();
+						case "false": return new ContradictionFormulaNode();
+					}
 					// true and false are the only constants allowed as a whole formula. Any other
 					// name, including a null name, throws.
 					throw new ArgumentException("Can not use constant " + p.AsConstant.ConstantName + " as toplevel", "p");
@@ -661,24 +652,13 @@ namespace BrainBuilder.Unity
 					return new FloatConstantTermNode(p.AsFloatConstant.FloatValue);
 
 				case ParticleKind.Constant:
-					String name = p.AsConstant.ConstantName;
-					if(name != null)
-                    {
-						if(new Dictionary<String, int> {
-							{ "this", 0 },
-							{ "true", 1 },
-							{ "false", 2 },
-							{ "null", 3 }
-						}.TryGetValue(name, out var i)){
-							switch(i)
-							{
-								case 0: return new ConstantTermNode(thisConstant);
-								case 1: return new BooleanConstantTermNode(true);
-								case 2: return new BooleanConstantTermNode(false);
-								case 3: return new NullConstantTermNode();
-							}
-                        }
-                    }
+					switch (p.AsConstant.ConstantName)
+					{
+						case "this": return new ConstantTermNode(thisConstant);
+						case "true": return new BooleanConstantTermNode(true);
+						case "false": return new BooleanConstantTermNode(false);
+						case "null": return new NullConstantTermNode();
+					}
 					throw new ArgumentException("Unknown constant " + p.AsConstant.ConstantName, "p");
 
 				case ParticleKind.Literal:
@@ -718,17 +698,17 @@ namespace BrainBuilder.Unity
 		/// scope with the definition's formal arguments standing for the use's arguments; null when the
 		/// definition is not found.
 		/// </summary>
-		private T ConvertValueDefinition<T>(ValueDefinitionMacroParticle vpd, Func<Particle, T> convert) where T : class
+		private T ConvertValueDefinition<T>(ValueDefinitionMacroParticle vdmp, Func<Particle, T> convert) where T : class
 		{
 			// Desugar definitions
-			ValueDefinition vd = vpd.Definition;
+			ValueDefinition vd = vdmp.Definition;
 
 			// Definitions are cached per ValueDefinition, so the equation is looked up
 			// only once per converter.
 			if (!this.valueDefinitions.ContainsKey(vd))
 			{
 				// use this side to check against later
-				if (!this.AddValueDefinition(vpd))
+				if (!this.AddValueDefinition(vdmp))
 				{
 					return null;
 				}
@@ -748,7 +728,7 @@ namespace BrainBuilder.Unity
 			CanonicalizeParticle(effectParticle, conditionLiterals);
 			// The condition side's children act as formal parameters for the use
 			// site's children, position by position.
-			var substitutions = this.MakeSubstitutions(vpd, conditionParticle);
+			var substitutions = this.MakeSubstitutions(vdmp, conditionParticle);
 
 			// The new scope keeps literals inside the definition from taking variables
 			// of the same name in the caller.
@@ -969,8 +949,7 @@ namespace BrainBuilder.Unity
 				type = type.GetElementType();
 			}
 			// The first use of a literal in a scope defines it; later uses reuse the same index.
-			VariableTermNode n = this.Get(p) ?? this.Define(p, new VariableInfo(VariableTypeKind.MSILType, type, null));
-			return n;
+			return this.Get(p) ?? this.Define(p, new VariableInfo(VariableTypeKind.MSILType, type, null));
 		}
 
 		private bool AddValueDefinition(ValueDefinitionMacroParticle vdmp)
