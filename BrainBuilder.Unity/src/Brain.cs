@@ -143,7 +143,7 @@ namespace BrainBuilder.Unity
       return IndexOfSlot(owner.Name, slotName);
     }
 
-    public int IndexOfSlot(string ownerName, string brainDataName)
+    public int IndexOfSlot(string ownerName, string slotName)
     {
       // Returns -1 when the maps are missing or when no entry matches the owner name and slot
       // name.
@@ -151,7 +151,7 @@ namespace BrainBuilder.Unity
         return -1;
 
       for (int i = 0; i < SlotOwners.Length; i++)
-        if (SlotOwners[i].Name == ownerName && SlotNameMap[i] == brainDataName)
+        if (SlotOwners[i].Name == ownerName && SlotNameMap[i] == slotName)
           return i;
 
       return -1;
@@ -626,21 +626,18 @@ namespace BrainBuilder.Unity
     /// </summary>
     private void ResetSlotValue(int i)
     {
-      bool ownerIsNotNull = SlotOwners[i] != null;
-      var slot = !ownerIsNotNull ? null : SlotOwners[i].SlotWithName(SlotNameMap[i]);
-      // The flag is reused here to mean that a slot was found, so the lines below only need one
-      // test.
-      ownerIsNotNull = slot != null;
+      var slot = SlotOwners[i] == null ? null : SlotOwners[i].SlotWithName(SlotNameMap[i]);
+      bool hasSlot = slot != null;
 
-      SlotBooleanValues[i] = ownerIsNotNull && slot.Type == typeof(bool) && (bool)slot.GetDefaultValue();
-      SlotStringValues[i]  = !ownerIsNotNull || slot.Type != typeof(string)  ? null : (string)slot.GetDefaultValue();
-      SlotSingleValues[i]  = !ownerIsNotNull || slot.Type != typeof(float)   ? 0    : (float)slot.GetDefaultValue();
-      SlotInt32Values[i]   = !ownerIsNotNull || slot.Type != typeof(int)     ? 0    : (int)slot.GetDefaultValue();
-      SlotVector2Values[i] =  ownerIsNotNull && slot.Type == typeof(Vector2) ? (Vector2)slot.GetDefaultValue() : new Vector2();
-      SlotVector3Values[i] =  ownerIsNotNull && slot.Type == typeof(Vector3) ? (Vector3)slot.GetDefaultValue() : new Vector3();
-      SlotVector4Values[i] =  ownerIsNotNull && slot.Type == typeof(Vector4) ? (Vector4)slot.GetDefaultValue() : new Vector4();
-      SlotRectValues[i]    =  ownerIsNotNull && slot.Type == typeof(Rect)    ? (Rect)slot.GetDefaultValue()    : new Rect();
-      SlotColorValues[i]   =  ownerIsNotNull && slot.Type == typeof(Color)   ? (Color)slot.GetDefaultValue()   : new Color();
+      SlotBooleanValues[i] = hasSlot && slot.Type == typeof(bool) && (bool)slot.GetDefaultValue();
+      SlotStringValues[i]  = !hasSlot || slot.Type != typeof(string)  ? null : (string)slot.GetDefaultValue();
+      SlotSingleValues[i]  = !hasSlot || slot.Type != typeof(float)   ? 0    : (float)slot.GetDefaultValue();
+      SlotInt32Values[i]   = !hasSlot || slot.Type != typeof(int)     ? 0    : (int)slot.GetDefaultValue();
+      SlotVector2Values[i] =  hasSlot && slot.Type == typeof(Vector2) ? (Vector2)slot.GetDefaultValue() : new Vector2();
+      SlotVector3Values[i] =  hasSlot && slot.Type == typeof(Vector3) ? (Vector3)slot.GetDefaultValue() : new Vector3();
+      SlotVector4Values[i] =  hasSlot && slot.Type == typeof(Vector4) ? (Vector4)slot.GetDefaultValue() : new Vector4();
+      SlotRectValues[i]    =  hasSlot && slot.Type == typeof(Rect)    ? (Rect)slot.GetDefaultValue()    : new Rect();
+      SlotColorValues[i]   =  hasSlot && slot.Type == typeof(Color)   ? (Color)slot.GetDefaultValue()   : new Color();
       SlotObjectValues[i] = null;
     }
 

@@ -30,25 +30,25 @@ namespace BrainBuilder.Unity
 				// fails before any decoding happens.
 				return DefaultValues[type];
 			}
-      JObject _props = JSONDecoder.Decode(json);
+      JObject props = JSONDecoder.Decode(json);
       if (type == typeof(bool))
-        return (bool)_props;
+        return (bool)props;
       if (type == typeof(string))
-        return (string)_props;
+        return (string)props;
       if (type == typeof(float))
-        return (float)_props;
+        return (float)props;
       if (type == typeof(int))
-        return (int)_props;
+        return (int)props;
       if (type == typeof(Vector2))
-        return new Vector2((float)_props["x"],(float)_props["y"]);
+        return new Vector2((float)props["x"],(float)props["y"]);
       if (type == typeof(Vector3))
-        return new Vector3((float)_props["x"],(float)_props["y"],(float)_props["z"]);
+        return new Vector3((float)props["x"],(float)props["y"],(float)props["z"]);
       if (type == typeof(Vector4))
-        return new Vector4((float)_props["x"],(float)_props["y"],(float)_props["z"],(float)_props["w"]);
+        return new Vector4((float)props["x"],(float)props["y"],(float)props["z"],(float)props["w"]);
       if (type == typeof(Rect))
-        return new Rect((float)_props["x"],(float)_props["y"],(float)_props["width"],(float)_props["height"]);
+        return new Rect((float)props["x"],(float)props["y"],(float)props["width"],(float)props["height"]);
       if (type == typeof(Color))
-        return new Color((float)_props["r"],(float)_props["g"],(float)_props["b"],(float)_props["a"]);
+        return new Color((float)props["r"],(float)props["g"],(float)props["b"],(float)props["a"]);
 			// Types outside the listed set come back as null when JSON is present, rather than
 			// throwing.
 			return null;

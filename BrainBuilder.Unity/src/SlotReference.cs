@@ -17,7 +17,7 @@ namespace BrainBuilder.Unity
       var realOther = (SlotReference)other;
       // Brain data is compared by reference, so two references to equal but separate brain data
       // objects are never equal.
-      return realOther.BrainData == BrainData && ((SlotReference)other).SlotName == SlotName;
+      return realOther.BrainData == BrainData && realOther.SlotName == SlotName;
 		}
 
 		public override int GetHashCode ()

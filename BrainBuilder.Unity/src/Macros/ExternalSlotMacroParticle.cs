@@ -11,7 +11,7 @@ using UnityEngine;
 namespace BrainBuilder.Unity.Macros
 {
 	/// <summary>
-	/// Macro for a ? `Dot` formula.
+	/// Macro for a `Dot` formula.
 	/// </summary>
 	public class ExternalSlotMacroParticle : UnityMacroParticle
 	{

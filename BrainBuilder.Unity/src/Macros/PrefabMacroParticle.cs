@@ -117,10 +117,10 @@ namespace BrainBuilder.Unity.Macros
 		{
 			// Assumes this particle sits in a formula: TopmostParent().Owner is the conjunction
 			// and its Owner is the formula.
-			var impl = this.TopmostParent().Owner;
+			var conjunction = this.TopmostParent().Owner;
 			// A single-case formula never counts as a definition. The prefab is defined only by
 			// the first of two or more cases.
-			return impl.Owner.Conjunctions.Count() > 1 && impl == impl.Owner.Conjunctions.First();
+			return conjunction.Owner.Conjunctions.Count() > 1 && conjunction == conjunction.Owner.Conjunctions.First();
 		}
 		
 		/// <summary>

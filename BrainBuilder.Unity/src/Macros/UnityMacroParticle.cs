@@ -3,7 +3,6 @@ using BrainBuilder.Unity.Interfaces;
 using BrainBuilder.Common;
 using BrainBuilder.Common.Data;
 using BrainBuilder.Unity.Storage;
-using Edge = BrainBuilder.Common.Data.Conjunction;
 using UnityEngine;
 
 namespace BrainBuilder.Unity.Macros

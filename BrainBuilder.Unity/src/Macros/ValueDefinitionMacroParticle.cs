@@ -6,7 +6,6 @@ using BrainBuilder.Unity.Storage;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Edge = BrainBuilder.Common.Data.Conjunction;
 using BrainBuilder.Unity;
 
 namespace BrainBuilder.Unity.Macros

@@ -168,8 +168,8 @@ namespace BrainBuilder.Unity.Model
 			}
 			
 			// For example, 2 arguments give "%1,%2", so "Jump" becomes "Jump(%1,%2)".
-			var params1 = string.Join(",", Enumerable.Range(1, ArgTypes.Length).Select(i => "%" + i).ToArray());
-			Name = _name.Replace("%", "%%") + "(" + params1 + ")";
+			var argNames = string.Join(",", Enumerable.Range(1, ArgTypes.Length).Select(i => "%" + i).ToArray());
+			Name = _name.Replace("%", "%%") + "(" + argNames + ")";
 		}
 	}
 }

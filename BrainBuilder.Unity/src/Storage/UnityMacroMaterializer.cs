@@ -29,9 +29,9 @@ namespace BrainBuilder.Unity.Storage
     {
       var context = (MaterializerContext)(object)rawContext;
 
-      string Class = (string)props["Class"];
-      if (Class != null)
-        switch (Class) {
+      string className = (string)props["Class"];
+      if (className != null)
+        switch (className) {
 
           case "PrefabMacroParticle":
           {
@@ -69,7 +69,7 @@ namespace BrainBuilder.Unity.Storage
               }
           case "UnknownReferenceParticle":
             return CommonParticleMaterializer.PostCreate(props,new UnknownReferenceParticle(
-              (ReferenceKind)(int)((long)props["ReferenceKind"]),
+              (ReferenceKind)(int)props["ReferenceKind"],
               props["Arguments"].ArrayValue.Select( delegate(JObject arg) {
                 return CommonParticleMaterializer.RecurseMaterialize(arg, context);
               }).ToArray()

@@ -133,10 +133,10 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
 
         // Whichever side is a ValueDefinitionMacroParticle is the definition's head; its argument
         // and result references form the signature.
-        var inside = (ValueDefinitionMacroParticle)(definitionParticle.Left is ValueDefinitionMacroParticle ? 
+        var head = (ValueDefinitionMacroParticle)(definitionParticle.Left is ValueDefinitionMacroParticle ? 
                                                         definitionParticle.Left : definitionParticle.Right);
         TypeReference[] signature = new TypeReference[p.Arguments.Count];
-        TypeReference returnType = Constraints.ReferenceForParticle(inside);
+        TypeReference returnType = Constraints.ReferenceForParticle(head);
         
         // Only the first use walks the body in a fresh scope and captures the signature; later
         // uses leave the signature entries null and fall back to the head's references.
@@ -151,10 +151,10 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
 
             for (var i = 0; i < signature.Length; i++)
             {
-                signature[i] = Constraints.ReferenceForParticle(inside.Arguments[i]);
+                signature[i] = Constraints.ReferenceForParticle(head.Arguments[i]);
             }
 
-            returnType = Constraints.ReferenceForParticle(inside);
+            returnType = Constraints.ReferenceForParticle(head);
 
             Constraints.ExitScope();
         }
@@ -165,7 +165,7 @@ public class UnityTypeConstraintVisitor : TypeConstraintVisitor, IUnityParticleV
         {
             Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p.Arguments[i])),
                                   TypeConstraintKind.SubtypeOrEqual,
-                                  signature[i] ?? Constraints.ReferenceForParticle(inside.Arguments[i]));
+                                  signature[i] ?? Constraints.ReferenceForParticle(head.Arguments[i]));
         }
 
         Constraints.AddConstraint(Constraints.ReferenceForParticle(GetSubstitution(p)),

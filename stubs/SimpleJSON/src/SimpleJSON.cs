@@ -54,7 +54,5 @@ namespace SimpleJSON
         public static explicit operator float(JObject o) => o._token.Value<float>();
 
         public static explicit operator int(JObject o) => o._token.Value<int>();
-
-        public static explicit operator long(JObject o) => o._token.Value<long>();
     }
 }
